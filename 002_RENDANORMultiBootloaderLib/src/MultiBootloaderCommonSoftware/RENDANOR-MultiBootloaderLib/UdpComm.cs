@@ -1,0 +1,22 @@
+using System.Net.Sockets;
+using libmasp1;
+using System.Net;
+using RENDANOR.UcCoreBoot.Lib;
+
+
+namespace PririNor
+{
+    class UdpComm
+    {
+        public UdpClient ClientTx;
+        public UdpClient ClientRx;
+        public IPEndPoint EndPoint;
+
+        public UdpComm(UdpClient clientTx, UdpClient clientRx, IPEndPoint endPoint)
+        {
+            ClientTx = clientTx;
+            ClientRx = clientRx;
+            EndPoint = endPoint;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace RENDANOR.masp1.Shared.Base
+{
+    public class StatusEventArgs : EventArgs
+    {
+        public string Text;
+
+        public StatusEventArgs(string text)
+        {
+            Text = text;
+        }
+    }
+}

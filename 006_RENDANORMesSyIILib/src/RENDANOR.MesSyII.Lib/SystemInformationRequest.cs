@@ -1,0 +1,9 @@
+namespace RENDANOR.MesSyII.Lib
+{
+    public class SystemInformationRequest
+    {
+        public bool ClearErrors;
+
+        public SystemInformationRequest() { this.ClearErrors = true; }
+    }
+}
