@@ -1,0 +1,119 @@
+using System.Net;
+using System.Text;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
+using Xunit;
+
+namespace RENDANOR.Tests;
+
+public class Masp1SharedTests
+{
+    static readonly string Dir = Directory.CreateTempSubdirectory("masp1").FullName;
+
+    [Fact]
+    public void WadCreateListExtract()
+    {
+        string work = Directory.CreateTempSubdirectory("wad").FullName;
+        File.WriteAllBytes(Path.Combine(work, "a.bin"), new byte[] { 1, 2, 3 });
+        File.WriteAllBytes(Path.Combine(work, "b.bin"), new byte[] { 4, 5 });
+        string list = Path.Combine(work, "image.txt");
+        File.WriteAllLines(list, new[] { "APP: " + Path.Combine(work, "a.bin"), "cfg_1: " + Path.Combine(work, "b.bin") });
+        Wad.Create(list);
+        string wad = Path.Combine(work, "image.wad");
+        Assert.Equal(new[] { "APP", "CFG_1" }, Wad.GetLumpNames(wad));
+        Assert.Equal(new byte[] { 4, 5 }, Wad.ExtractLump(wad, "CFG_1"));
+        Assert.Equal(2, Wad.ExtractAllLumps(wad));
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(work, "APP.bin")));
+        Assert.Throws<ArgumentException>(() => Wad.ExtractLump(wad, "NONE"));
+    }
+
+    [Fact]
+    public void WadRefusesBadLumpNameAndMissingFile()
+    {
+        string wad = Path.Combine(Dir, "bad.wad");
+        var e = Assert.Throws<ArgumentException>(() => Wad.Create(new Dictionary<string, string> { { "A.B", "x" } }, wad));
+        Assert.Equal("'A.B' contains invalid characters.", e.Message);
+        Assert.Throws<FileNotFoundException>(() => Wad.Create(new Dictionary<string, string> { { "AB", Path.Combine(Dir, "missing.bin") } }, wad));
+    }
+
+    [Fact]
+    public void UpdaterReadsValuesFromServer()
+    {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var server = Task.Run(() =>
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                using var client = listener.AcceptTcpClient();
+                var stream = client.GetStream();
+                var request = new StringBuilder();
+                var buffer = new byte[1024];
+                while (!request.ToString().Contains("\r\n\r\n"))
+                    request.Append(Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer)));
+                string body = "CMM4: version=1.4, file=cmm4.zip\r\nMSB: version=2.0\n";
+                stream.Write(Encoding.ASCII.GetBytes($"HTTP/1.0 200 OK\r\nContent-Length: {body.Length}\r\n\r\n{body}"));
+            }
+        });
+        string url = $"http://127.0.0.1:{port}/update.txt";
+        var version = new UpdateQuery("CMM4", "version");
+        var missing = new UpdateQuery("MSB", "url");
+        Updater.GetValues(url, version, missing);
+        Assert.True(version.ResponseValid);
+        Assert.Equal("1.4", version.ResponseValue);
+        Assert.False(missing.ResponseValid);
+        List<UpdateQuery> all = Updater.GetAllEntries(url);
+        Assert.Equal(3, all.Count);
+        Assert.Equal("MSB", all[2].RequestModule);
+        server.Wait(5000);
+        listener.Stop();
+    }
+
+    [Fact]
+    public void ZipCreateListExtract()
+    {
+        string source = Directory.CreateTempSubdirectory("zipsrc").FullName;
+        File.WriteAllText(Path.Combine(source, "one.txt"), "1");
+        string zip = Path.Combine(Dir, "z.zip"), target = Path.Combine(Dir, "zipout");
+        ZipTools.CreateFromDirectory(source, zip);
+        Assert.Equal(new[] { "one.txt" }, ZipTools.GetFullNames(zip));
+        ZipTools.ExtractToDirectory(zip, target);
+        Assert.Equal("1", File.ReadAllText(Path.Combine(target, "one.txt")));
+    }
+
+    [Fact]
+    public void XmlRoundTrip()
+    {
+        string file = Path.Combine(Dir, "q.xml");
+        XmlSerializer<UpdateQueryHolder>.SerializeToFile(new UpdateQueryHolder { Name = "x", Value = 5 }, file);
+        var back = XmlSerializer<UpdateQueryHolder>.DeserializeFromFile(file);
+        Assert.Equal("x", back.Name);
+        Assert.Equal(5, back.Value);
+        Assert.Throws<Exception>(() => XmlSerializer<UpdateQueryHolder>.SerializeToFile(null, file));
+    }
+
+    public class UpdateQueryHolder { public string Name; public int Value; }
+
+    [Fact]
+    public void TextParserHexDecimalAndRejectedCharacter()
+    {
+        Assert.True(TextParser.ToUint("0x1F", out uint hex));
+        Assert.Equal(31u, hex);
+        Assert.True(TextParser.ToByte("200", out byte dec));
+        Assert.Equal(200, dec);
+        Assert.False(TextParser.ToByte("300", out _));
+        string separator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+        Assert.True(TextParser.ToDouble("-1" + separator + "5", out double value));
+        Assert.Equal(-1.5, value);
+        Assert.False(TextParser.ToDecimal("1e3", out _));
+    }
+
+    [Fact]
+    public void BigEndianConversions()
+    {
+        Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 0x78 }, BigEndianBitConverter.GetBytes(0x12345678u));
+        Assert.Equal(0x5678, BigEndianBitConverter.ToUInt16(new byte[] { 0, 0x56, 0x78 }, 1));
+        Assert.Equal(-2, BigEndianBitConverter.ToInt32(BigEndianBitConverter.GetBytes(-2), 0));
+    }
+}

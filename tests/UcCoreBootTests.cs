@@ -1,0 +1,129 @@
+using System.Diagnostics;
+using System.Text;
+using RENDANOR.UcCoreBoot.Lib;
+using Xunit;
+
+namespace RENDANOR.Tests;
+
+public class UcCoreBootTests
+{
+    static readonly string Dir = Directory.CreateTempSubdirectory("uccore").FullName;
+    static string TempFile(string name) => Path.Combine(Dir, name);
+
+    static ProgrammingFile Sample()
+    {
+        var file = new ProgrammingFile();
+        file.Sections.Add(new Section(0x08000000, Enumerable.Range(0, 40).Select(i => (byte)i).ToList()));
+        return file;
+    }
+
+    [Fact]
+    public void BinReaderNeedsStartAddressAndPadsToWords()
+    {
+        string bin = TempFile("in.bin");
+        File.WriteAllBytes(bin, new byte[] { 1, 2, 3, 4, 5 });
+        ProgrammingFile file = new BinReader().Read(new[] { bin }, "StartAddress=0x08000000");
+        Assert.Equal(0x08000000u, file.Sections[0].StartAddress);
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 0xFF, 0xFF, 0xFF }, file.Sections[0].Data);
+        Assert.Contains("Padded=True", file.Metadata);
+        Assert.Throws<ArgumentException>(() => new BinReader().Read(new[] { bin }));
+    }
+
+    [Theory]
+    [InlineData("hex")]
+    [InlineData("srec")]
+    [InlineData("bin")]
+    public void WrittenFileReadsBack(string kind)
+    {
+        string path = TempFile("out." + kind);
+        IOutputWriter writer = kind == "hex" ? new HexWriter() : kind == "srec" ? new SrecWriter() : new BinWriter();
+        IProgrammingFileReader reader = kind == "hex" ? new HexReader() : kind == "srec" ? new SrecReader() : new BinReader();
+        writer.Write(path, Sample(), kind == "srec" ? "S0Record=test" : "");
+        ProgrammingFile read = reader.Read(new[] { path }, kind == "bin" ? "StartAddress=0x08000000" : "");
+        Assert.Single(read.Sections);
+        Assert.Equal(0x08000000u, read.Sections[0].StartAddress);
+        Assert.Equal(Sample().Sections[0].Data, read.Sections[0].Data);
+    }
+
+    [Fact]
+    public void ElfIsReadThroughObjcopy()
+    {
+        string source = TempFile("app.c"), elf = TempFile("app.elf");
+        File.WriteAllText(source, "const unsigned int table[8] = {1,2,3,4,5,6,7,8}; void _start(void) { for (;;) {} }\n");
+        var gcc = Process.Start("gcc", $"-nostdlib -static -fno-asynchronous-unwind-tables -Wl,--build-id=none -Wl,-Ttext=0x08000000 -o \"{elf}\" \"{source}\"");
+        gcc.WaitForExit();
+        Assert.Equal(0, gcc.ExitCode);
+        ProgrammingFile file = new ElfReader().Read(new[] { elf }, "objcopy=/usr/bin/objcopy,alignment=4");
+        Assert.NotEmpty(file.Sections);
+        Assert.Equal(0x08000000u, file.Sections[0].StartAddress);
+        Assert.Contains("StartAddress=0x08000000", file.Metadata);
+        Assert.Throws<ArgumentException>(() => new ElfReader().Read(new[] { elf }));
+    }
+
+    [Fact]
+    public void BootImgHeaderSwapUserTextAndXtea()
+    {
+        string plain = TempFile("plain.img"), swapped = TempFile("swap.img"), text = TempFile("text.img"), enc = TempFile("enc.img"), key = TempFile("key.txt");
+        new BootImgWriter().Write(plain, Sample());
+        byte[] p = File.ReadAllBytes(plain);
+        Assert.Equal("BOOTIMG", Encoding.ASCII.GetString(p, 0, 7));
+        Assert.Equal(0x10, p[7]);
+        Assert.Equal(new byte[] { 0x08, 0, 0, 0 }, p[12..16]);
+        Assert.Equal(Sample().Sections[0].Data, p[24..]);
+
+        new BootImgWriter().Write(swapped, Sample(), "SwapData=true");
+        Assert.Equal(new byte[] { 3, 2, 1, 0, 7, 6, 5, 4 }, File.ReadAllBytes(swapped)[24..32]);
+
+        new BootImgWriter().Write(text, Sample(), "UserText=AB");
+        byte[] t = File.ReadAllBytes(text);
+        Assert.Equal(0x11, t[7]);
+        Assert.Equal("AB  ", Encoding.ASCII.GetString(t, 16, 4));
+
+        File.WriteAllText(key, "00112233 44556677 8899AABB CCDDEEFF");
+        new BootImgWriter().Write(enc, Sample(), "Xtea=" + key);
+        byte[] e = File.ReadAllBytes(enc);
+        Assert.Equal(1, e[11]);
+        Assert.Equal(24 + 40, e.Length);
+        Assert.NotEqual(p[24..32], e[24..32]);
+        Assert.NotEqual(p[20..24], e[20..24]);
+        Assert.Throws<ArgumentException>(() => new BootImgWriter().Write(enc, Sample(), "Xtea=missing.key"));
+    }
+
+    [Fact]
+    public void XteaMatchesReferenceVector()
+    {
+        // XTEA, 32 rounds, key 000102030405060708090A0B0C0D0E0F, plaintext 4142434445464748 -> 497DF3D072612CB5
+        string key = TempFile("vector.key");
+        File.WriteAllText(key, "000102030405060708090A0B0C0D0E0F");
+        var file = new ProgrammingFile();
+        file.Sections.Add(new Section(0, new List<byte>(Encoding.ASCII.GetBytes("ABCDEFGH"))));
+        string output = TempFile("vector.img");
+        new BootImgWriter().Write(output, file, "Xtea=" + key);
+        Assert.Equal(Convert.FromHexString("497DF3D072612CB5"), File.ReadAllBytes(output)[24..32]);
+    }
+
+    [Theory]
+    [InlineData("hex", ":0001\n", "Minimum line length underrun detected (line 1).")]
+    [InlineData("hex", ":020000040800F1\n:00000001FF\n", "Invalid checksum detected (line 1).")]
+    [InlineData("srec", "S30908000000010203040F\nS70508000000F2\n", "Invalid checksum detected (line 1).")]
+    [InlineData("hex", "X020000040800F2\n", "Invalid start code detected (line 1).")]
+    public void MalformedLinesGiveParserErrors(string kind, string content, string message)
+    {
+        string path = TempFile("bad." + kind);
+        File.WriteAllText(path, content);
+        IProgrammingFileReader reader = kind == "hex" ? new HexReader() : new SrecReader();
+        var error = Assert.Throws<ParserException>(() => reader.Read(new[] { path }));
+        Assert.Equal(message, error.Message);
+    }
+
+    [Fact]
+    public void OverlappingSectionsAreRefused()
+    {
+        string first = TempFile("a.hex"), second = TempFile("b.hex");
+        var file = Sample();
+        new HexWriter().Write(first, file);
+        new HexWriter().Write(second, file);
+        var error = Assert.Throws<ArgumentException>(() => new HexReader().Read(new[] { first, second }));
+        Assert.Contains("overlap", error.Message);
+    }
+}
