@@ -66,7 +66,7 @@ public class Masp1SharedTests
         List<UpdateQuery> all = Updater.GetAllEntries(url);
         Assert.Equal(3, all.Count);
         Assert.Equal("MSB", all[2].RequestModule);
-        server.Wait(5000);
+        Assert.True(server.Wait(5000));
         listener.Stop();
     }
 

@@ -1,6 +1,7 @@
 using RENDANOR.MesSyII.Lib;
 using PririNor;
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -3,7 +3,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 
 namespace PririNor
 {

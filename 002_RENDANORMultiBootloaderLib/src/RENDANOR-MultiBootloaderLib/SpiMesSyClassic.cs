@@ -1,5 +1,6 @@
 using RENDANOR.MesSyII.Lib;
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 using System;
 using System.Linq;
 using System.Text;

@@ -1,4 +1,5 @@
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
@@ -8,6 +9,7 @@ namespace RENDANOR.MesSyII.Lib
     public class CanFdMessage
     {
         private const string Source = "CAN(FD)Message";
+        public const uint MaxStandardMessageId = 0x7FF;
         public CanController Controller;
         public bool IsExtendedId;
         public bool FdMode;

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 
 ////////////////////////////////////////////////////////////////////////////////////////////////////
 //! \file communication-canny.cs

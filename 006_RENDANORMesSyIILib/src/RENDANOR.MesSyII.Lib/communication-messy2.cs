@@ -4,7 +4,8 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 
 ////////////////////////////////////////////////////////////////////////////////////////////////////
 //! \file communication-messy2.cs

@@ -1,5 +1,6 @@
 using RENDANOR.UcCoreBoot.Lib;
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 
 namespace PririNor
 {

@@ -1,5 +1,6 @@
 using System.Net.Sockets;
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 using System.Net;
 using RENDANOR.UcCoreBoot.Lib;
 

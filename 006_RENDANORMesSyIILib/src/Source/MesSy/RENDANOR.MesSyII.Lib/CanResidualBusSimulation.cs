@@ -1,5 +1,6 @@
 using System.Collections.Generic;
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 
 namespace RENDANOR.MesSyII.Lib
 {

@@ -80,7 +80,7 @@ namespace RENDANOR.MesSyII.Lib
         public static byte[] Serialize(ConfigurationData configuration)
         {
             var txData = new List<byte>();
-            txData.AddRange(Encoding.ASCII.GetBytes("RENDANOR"));
+            txData.AddRange(Encoding.ASCII.GetBytes("REN"));
             txData.Add((byte)'o');
 
             txData.AddRange(CheckLength("BaseComm HW version", 4, configuration.BaseCommHwVersion));
@@ -110,7 +110,7 @@ namespace RENDANOR.MesSyII.Lib
                 Error.Throw(Source, "Insufficient input data.");
             var cfgData = new ConfigurationData();
 
-            if (Encoding.ASCII.GetString(data, 0, 3) != "RENDANOR" || data[3] != (byte)'o')
+            if (Encoding.ASCII.GetString(data, 0, 3) != "REN" || data[3] != (byte)'o')
                 Error.Throw(Source, "Configuration data signature invalid.");
 
             int start = 4;

@@ -1,4 +1,5 @@
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 using System;
 using System.Collections.Generic;
 
@@ -90,7 +91,7 @@ namespace RENDANOR.MesSyII.Lib
         /// <returns>Serial port configuration data in byte format.</returns>
         public static byte[] Serialize(SerialConfiguration configuration)
         {
-            var wordLength = configuration.WordLength == SerialWorldLength.Bit7 ? 8 : 9;
+            var wordLength = configuration.WordLength == SerialWorldLength.Bit8 ? 8 : 9;
 
             var parity = (byte)'n';
 

@@ -1,4 +1,5 @@
-using libmasp1;
+using RENDANOR.masp1.Shared;
+using RENDANOR.masp1.Shared.Base;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 

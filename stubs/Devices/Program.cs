@@ -1,0 +1,18 @@
+// Starts one device stand-in on 127.0.0.1:  dotnet run --project stubs/Devices -- <device>
+using Rendanor.Stubs.Devices;
+
+string device = args.Length > 0 ? args[0].ToLowerInvariant() : "";
+IDisposable running = device switch
+{
+    "messy" => new MesSyDevice(),
+    "canny" => new CannyDevice(),
+    _ => null,
+};
+if (running == null)
+{
+    Console.Error.WriteLine("usage: Devices <messy|canny>");
+    return 2;
+}
+Console.WriteLine($"{device} stand-in listening on 127.0.0.1; Ctrl+C stops it.");
+Thread.Sleep(Timeout.Infinite);
+return 0;
