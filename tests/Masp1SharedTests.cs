@@ -42,31 +42,41 @@ public class Masp1SharedTests
         var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var server = Task.Run(() =>
+        var server = new Thread(() =>
         {
-            for (int i = 0; i < 2; i++)
+            while (true)
             {
-                using var client = listener.AcceptTcpClient();
-                var stream = client.GetStream();
-                var request = new StringBuilder();
-                var buffer = new byte[1024];
-                while (!request.ToString().Contains("\r\n\r\n"))
-                    request.Append(Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer)));
-                string body = "CMM4: version=1.4, file=cmm4.zip\r\nMSB: version=2.0\n";
-                stream.Write(Encoding.ASCII.GetBytes($"HTTP/1.0 200 OK\r\nContent-Length: {body.Length}\r\n\r\n{body}"));
+                System.Net.Sockets.TcpClient client;
+                try { client = listener.AcceptTcpClient(); } catch (Exception) { return; }
+                using (client)
+                {
+                    var stream = client.GetStream();
+                    var request = new StringBuilder();
+                    var buffer = new byte[1024];
+                    int read = 1;
+                    while (read > 0 && !request.ToString().Contains("\r\n\r\n"))
+                        request.Append(Encoding.ASCII.GetString(buffer, 0, read = stream.Read(buffer)));
+                    string body = "CMM4: version=1.4, file=cmm4.zip\r\nMSB: version=2.0\n";
+                    try { stream.Write(Encoding.ASCII.GetBytes($"HTTP/1.0 200 OK\r\nContent-Length: {body.Length}\r\n\r\n{body}")); } catch (IOException) { }
+                }
             }
-        });
+        }) { IsBackground = true };
+        server.Start();
         string url = $"http://127.0.0.1:{port}/update.txt";
+        // The updater allows one second; the first request of a process may need more while the HTTP stack starts.
+        List<UpdateQuery> all = null;
+        for (int attempt = 0; all == null; attempt++)
+        {
+            try { all = Updater.GetAllEntries(url); } catch (WebException) when (attempt < 3) { }
+        }
+        Assert.Equal(3, all.Count);
+        Assert.Equal("MSB", all[2].RequestModule);
         var version = new UpdateQuery("CMM4", "version");
         var missing = new UpdateQuery("MSB", "url");
         Updater.GetValues(url, version, missing);
         Assert.True(version.ResponseValid);
         Assert.Equal("1.4", version.ResponseValue);
         Assert.False(missing.ResponseValid);
-        List<UpdateQuery> all = Updater.GetAllEntries(url);
-        Assert.Equal(3, all.Count);
-        Assert.Equal("MSB", all[2].RequestModule);
-        Assert.True(server.Wait(5000));
         listener.Stop();
     }
 

@@ -22,6 +22,7 @@ public partial class Microcontroller
     public readonly Dictionary<string, byte[]> Files = [];
     public readonly List<(uint Tick, byte Code)> Log = [];
     public int ResetCount;
+    public readonly TinyBootEngine Bootloader = new("FDCN"); // TINYBOOT behind the 0xDD SPI wrapper
     readonly long started = Environment.TickCount64;
     readonly object sync = new();
 
@@ -113,6 +114,13 @@ public partial class Microcontroller
                 Configuration = r.Skip(1).ToArray();
                 return Ok();
             case 0xDB: return Ok(Configuration);
+            case 0xDD: // one byte: clear flash (classic bootloader); else 0xDD, dummy, listen only, length MSB, TINYBOOT frame
+                if (r.Length == 1)
+                {
+                    Array.Fill(Bootloader.Flash, (byte)0xFF);
+                    return Ok();
+                }
+                return Ok(Bootloader.Handle(r.Skip(4).ToArray()));
             case 0xF0: return HandleDebug(r[1], r.Skip(2).ToArray());
             case 0x80: GpioMode[r[1]] = r[2]; return Ok();
             case 0x81:
