@@ -61,26 +61,26 @@ namespace RENDANOR.CmmIV.Shared
             return false;
         }
 
-        public static bool Deserialize(byte[] rawData, out string calibrationDate, out double[] gains, out double[] offsets)
+        public static bool Deserialize(byte[] data, out string hardwareRevision, out double[] gains, out double[] offsets)
         {
-            string s = Encoding.ASCII.GetString(rawData, 0, CalibrationDateLength);
+            string s = Encoding.ASCII.GetString(data, 0, CalibrationDateLength);
             bool validDate = CheckCalibrationDate(s);
-            calibrationDate = validDate ? s : InvalidCalibrationDate;
+            hardwareRevision = validDate ? s : InvalidCalibrationDate;
 
             gains = new double[NumberRanges];
             offsets = new double[NumberRanges];
 
             int j = CalibrationDateLength;
 
-            uint gainScaling = BigEndianBitConverter.ToUInt32(rawData, j);
+            uint gainScaling = BigEndianBitConverter.ToUInt32(data, j);
             j += 4;
 
-            uint offsetScaling = BigEndianBitConverter.ToUInt32(rawData, j);
+            uint offsetScaling = BigEndianBitConverter.ToUInt32(data, j);
             j += 4;
 
             for (int i = 0; i < NumberRanges; i++)
             {
-                uint u = BigEndianBitConverter.ToUInt32(rawData, j);
+                uint u = BigEndianBitConverter.ToUInt32(data, j);
                 j += 4;
 
                 gains[i] = (double)u / gainScaling;
@@ -88,7 +88,7 @@ namespace RENDANOR.CmmIV.Shared
 
             for (int i = 0; i < NumberRanges; i++)
             {
-                int u = BigEndianBitConverter.ToInt32(rawData, j);
+                int u = BigEndianBitConverter.ToInt32(data, j);
                 j += 4;
 
                 offsets[i] = (double)u / offsetScaling;

@@ -11,17 +11,17 @@ namespace RENDANOR.CmmIV.Shared
     {
         public const int BytesPerSample = 5;
 
-        public static void WriteHeader(BinaryWriter binaryWriter, byte[] serializedStreamingInfo)
+        public static void WriteHeader(BinaryWriter binaryWriter, byte[] informationXmlByteArray)
         {
             binaryWriter.Write(Encoding.ASCII.GetBytes("CMM4"));
             binaryWriter.Write(new byte[] { 2, 0 }); // version 2.0
             binaryWriter.Write(new byte[14]); // reserved
-            binaryWriter.Write(BigEndianBitConverter.GetBytes(serializedStreamingInfo.Length));
-            binaryWriter.Write(serializedStreamingInfo);
+            binaryWriter.Write(BigEndianBitConverter.GetBytes(informationXmlByteArray.Length));
+            binaryWriter.Write(informationXmlByteArray);
             binaryWriter.Flush();
         }
 
-        public static byte[] ReadHeader(BinaryReader binaryReader, out long numberSamples, out long remainder, out long indexTriggerEvent, out StreamingInformation streamingInfo)
+        public static byte[] ReadHeader(BinaryReader binaryReader, out long numberSamples, out long remainder, out long triggerIndex, out StreamingInformation streamingInformation)
         {
             if (binaryReader.BaseStream.Length < 24)
             {
@@ -48,13 +48,13 @@ namespace RENDANOR.CmmIV.Shared
             }
 
             binaryReader.BaseStream.Position += 6; // reserved bytes
-            indexTriggerEvent = BigEndianBitConverter.ToInt64(binaryReader.ReadBytes(8), 0);
+            triggerIndex = BigEndianBitConverter.ToInt64(binaryReader.ReadBytes(8), 0);
 
             string tempFile = Path.Combine(Path.GetTempPath(), "BinaryStreamingInformation.xml");
             int serializedLength = BigEndianBitConverter.ToInt32(binaryReader.ReadBytes(4), 0);
             byte[] serializedStreamingInformation = binaryReader.ReadBytes(serializedLength);
             File.WriteAllBytes(tempFile, serializedStreamingInformation);
-            streamingInfo = XmlSerializer<StreamingInformation>.DeserializeFromFile(tempFile);
+            streamingInformation = XmlSerializer<StreamingInformation>.DeserializeFromFile(tempFile);
 
             numberSamples = (binaryReader.BaseStream.Length - binaryReader.BaseStream.Position) / BytesPerSample;
             remainder = (binaryReader.BaseStream.Length - binaryReader.BaseStream.Position) % BytesPerSample;
@@ -63,10 +63,10 @@ namespace RENDANOR.CmmIV.Shared
         }
 
 
-        public static void GotoFirstSampleTriggerMode(BinaryReader binaryReader, ref long numberSamples, long indexTriggerEvent, StreamingInformation streamingInfo)
+        public static void GotoFirstSampleTriggerMode(BinaryReader binaryReader, ref long numberSamples, long triggerIndex, StreamingInformation streamingInformation)
         {
-            long first = indexTriggerEvent - streamingInfo.PrePostBufferSize;
-            long last = indexTriggerEvent + streamingInfo.PrePostBufferSize;
+            long first = triggerIndex - streamingInformation.PrePostBufferSize;
+            long last = triggerIndex + streamingInformation.PrePostBufferSize;
 
             if (first < 0)
             {
@@ -82,11 +82,11 @@ namespace RENDANOR.CmmIV.Shared
             binaryReader.BaseStream.Position += BytesPerSample * first;
         }
 
-        public static void UpdateTriggerIndex(BinaryWriter binaryWriter, long indexSample)
+        public static void UpdateTriggerIndex(BinaryWriter binaryWriter, long triggerIndex)
         {
             long position = binaryWriter.BaseStream.Position;
             binaryWriter.BaseStream.Position = 12;
-            binaryWriter.Write(BigEndianBitConverter.GetBytes(indexSample));
+            binaryWriter.Write(BigEndianBitConverter.GetBytes(triggerIndex));
             binaryWriter.BaseStream.Position = position;
         }
 

@@ -7,10 +7,10 @@ namespace RENDANOR.CmmIV.Shared
     public class Conversion
     {
 
-        public static void ProcessRecords(int hardwareRevision, byte[] buffer, double[] gains, double[] offsets,
+        public static void ProcessRecords(int hardwareRevision, byte[] data, double[] gains, double[] offsets,
             out double[] currents, out double[] voltageDrops, out byte[] ranges, out byte[] flags)
         {
-            int samples = buffer.Length / 5;
+            int samples = data.Length / 5;
             currents = new double[samples];
             voltageDrops = new double[samples];
             ranges = new byte[samples];
@@ -18,7 +18,7 @@ namespace RENDANOR.CmmIV.Shared
 
             for (int i = 0; i < samples; i++)
             {
-                var record = ProcessRecord(hardwareRevision, buffer, 5 * i, gains, offsets);
+                var record = ProcessRecord(hardwareRevision, data, 5 * i, gains, offsets);
                 currents[i] = record.Current;
                 voltageDrops[i] = record.VoltageDrop;
                 ranges[i] = record.Range;
@@ -26,10 +26,10 @@ namespace RENDANOR.CmmIV.Shared
             }
         }
 
-        public static double CalculateCurrent(StreamingInformation streamingInformation, int raw)
+        public static double CalculateCurrent(StreamingInformation streamingInformation, int rawCurrentInt32)
         {
-            int i = (raw >> 16) & 0xFF;
-            int u = raw & 0x0000_FFFF;
+            int i = (rawCurrentInt32 >> 16) & 0xFF;
+            int u = rawCurrentInt32 & 0x0000_FFFF;
             return CalculateCurrent(streamingInformation.HardwareRevision, i, u, streamingInformation.Gains, streamingInformation.Offsets);
         }
 

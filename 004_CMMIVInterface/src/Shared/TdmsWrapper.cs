@@ -6,45 +6,57 @@ namespace RENDANOR.CmmIV.Shared
 {
     public class TdmsWrapper
     {
+        // Data types of the TDM C DLL (DDCDataType).
+        public enum TdmsType
+        {
+            kTdmsDataTypeU8 = 5,
+            kTdmsDataTypeI16 = 2,
+            kTdmsDataTypeI32 = 3,
+            kTdmsDataTypeFloat = 9,
+            kTdmsDataTypeDouble = 10,
+            kTdmsDataTypeString = 23,
+            kTdmsDataTypeTimestamp = 30
+        }
+
         // Create a file for writing
 
         [DllImport("TDM C DLL\\dev\\bin\\32-bit\\nilibddc.dll", CharSet = CharSet.Ansi)]
         public static extern int DDC_CreateFile (
-            string filePath,
-            string fileType, // must be "TDMS"
-            string name,
-            string description,
+            string file,
+            string documentTypeDescriptor, // must be "TDMS"
+            string application,
+            string version,
             string title,
             string author,
-            out IntPtr file);
+            out IntPtr theFile);
 
 
         // Create a channel group
 
         [DllImport("TDM C DLL\\dev\\bin\\32-bit\\nilibddc.dll", CharSet = CharSet.Ansi)]
         public static extern int DDC_AddChannelGroup (
-           IntPtr file,
+           IntPtr theFile,
            string name,
            string description,
-           out IntPtr channelGroup);
+           out IntPtr theGroup);
 
         // Create a channel
 
         [DllImport("TDM C DLL\\dev\\bin\\32-bit\\nilibddc.dll", CharSet = CharSet.Ansi)]
         public static extern int DDC_AddChannel (
-           IntPtr channelGroup,
-           int dataType,
+           IntPtr group,
+           TdmsType type,
            string name,
            string description,
-           string unitString,
-           out IntPtr channel);
+           string units,
+           out IntPtr theChannel);
 
         // Add property to a channel
 
         [DllImport("TDM C DLL\\dev\\bin\\32-bit\\nilibddc.dll", CharSet = CharSet.Ansi)]
         public static extern int DDC_CreateChannelPropertyDouble (
            IntPtr channel,
-           string property,
+           string name,
            double value);
 
         [DllImport("TDM C DLL\\dev\\bin\\32-bit\\nilibddc.dll", CharSet = CharSet.Ansi)]
@@ -62,7 +74,7 @@ namespace RENDANOR.CmmIV.Shared
         [DllImport("TDM C DLL\\dev\\bin\\32-bit\\nilibddc.dll", CharSet = CharSet.Ansi)]
         public static extern int DDC_CreateChannelPropertyTimestampComponents (
            IntPtr channel,
-           string property,
+           string name,
            uint year,
            uint month,
            uint day,

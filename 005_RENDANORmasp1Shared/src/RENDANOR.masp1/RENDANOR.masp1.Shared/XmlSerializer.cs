@@ -5,19 +5,19 @@ namespace RENDANOR.masp1.Shared
 {
     public class XmlSerializer<T> where T : class, new()
     {
-        public static void SerializeToFile(T source, string filename)
+        public static void SerializeToFile(T data, string filePath)
         {
             XmlWriterSettings settings = GetIndentedSettings();
-            if(source == null)
+            if(data == null)
             {
                 throw new Exception("Object to serialize cannot be null.");
             }
 
-            var ss = new System.Xml.Serialization.XmlSerializer(source.GetType());
-            using (XmlWriter writer = XmlWriter.Create(filename, settings))
+            var ss = new System.Xml.Serialization.XmlSerializer(data.GetType());
+            using (XmlWriter writer = XmlWriter.Create(filePath, settings))
             {
                 System.Xml.Serialization.XmlSerializer mySerializer = new System.Xml.Serialization.XmlSerializer(typeof(T));
-                mySerializer.Serialize(writer, source);
+                mySerializer.Serialize(writer, data);
             }
         }
 
