@@ -6,12 +6,13 @@ IDisposable running = device switch
 {
     "messy" => new MesSyDevice(),
     "canny" => new CannyDevice(),
+    "cmm4" => new Cmm4Device(Cmm4Device.DefaultCommandPort, Cmm4Device.DefaultStreamingPort),
     "tinyboot" => new TinyBootServer(args.Length > 2 ? args[2] : "TEST", args.Length > 1 ? int.Parse(args[1]) : 55111),
     _ => null,
 };
 if (running == null)
 {
-    Console.Error.WriteLine("usage: Devices <messy|canny|tinyboot [port [module id]]>");
+    Console.Error.WriteLine("usage: Devices <messy|canny|cmm4|tinyboot [port [module id]]>");
     return 2;
 }
 Console.WriteLine($"{device} stand-in listening on 127.0.0.1; Ctrl+C stops it.");
