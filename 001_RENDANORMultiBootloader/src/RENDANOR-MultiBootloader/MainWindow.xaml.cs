@@ -396,7 +396,7 @@ namespace QualaRix
                         var flashImage = (byte[])null;
                         if(!readInfo)
                         {
-                            var filter = targetConfiguration.Format == ImageFormat.Binary ? "Raw binary|*.bin" : "TINYIMG|*.tinyimg; *.tinyimg1; *.tinyimg2";
+                            var filter = targetConfiguration.Format == ImageFormat.RawBinary ? "Raw binary|*.bin" : "TINYIMG|*.tinyimg; *.tinyimg1; *.tinyimg2";
                             flashImage = SelectFlashImage(filter);
                             if (flashImage == null)
                             {

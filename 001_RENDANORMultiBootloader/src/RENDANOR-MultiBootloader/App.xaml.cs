@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace QualaRix
+{
+    public partial class App : Application
+    {
+    }
+}
