@@ -144,7 +144,7 @@ public class StreamingTests : IDisposable
 public class ModuleIdentificationTests
 {
     [Fact]
-    public void ReceivesTheIdentificationOrTimesOut()
+    public async Task ReceivesTheIdentificationOrTimesOut()
     {
         using var device = new Cmm4Device();
         var receive = Task.Run(() =>
@@ -157,7 +157,7 @@ public class ModuleIdentificationTests
             device.SendIdentification(65111);
             Thread.Sleep(100);
         }
-        Assert.Equal((true, "127.0.0.1", "CMM IV", 1, 7), receive.Result);
+        Assert.Equal((true, "127.0.0.1", "CMM IV", 1, 7), await receive);
 
         Assert.False(ModuleIdentification.ReceiveBlocking(null, 65111, 1, out _, out _, out _, out _));
     }

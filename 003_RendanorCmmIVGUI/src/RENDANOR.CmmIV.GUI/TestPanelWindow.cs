@@ -22,13 +22,13 @@ namespace RENDANOR.CmmIV.GUI
 
 		private readonly DispatcherTimer EmcTimer = new DispatcherTimer();
 
-		public TestPanelWindow(string theme, string server, int port, bool advanced)
+		public TestPanelWindow(string theme, string remoteIp, int commandPort, bool advanced)
 		{
 			InitializeComponent();
 
 			ThemeManager.Current.ChangeTheme(this, theme, false);
 
-			Title = $"Test panel ({server}:{port})";
+			Title = $"Test panel ({remoteIp}:{commandPort})";
 
 			ComboBoxBaudrateNominal.ItemsSource = Enum.GetValues(typeof(NominalBaudrate));
 			ComboBoxBaudrateData.ItemsSource = Enum.GetValues(typeof(DataBaudrate));
@@ -38,8 +38,8 @@ namespace RENDANOR.CmmIV.GUI
 			ComboBoxTriggerSource.SelectedIndex = 0;
 			ComboBoxSamplerate.ItemsSource = Enum.GetValues(typeof(SampleRate));
 
-			Server = server;
-			Port = port;
+			Server = remoteIp;
+			Port = commandPort;
 
 			ButtonPortsSet.IsEnabled = advanced;
 			ButtonCalibrationSet.IsEnabled = advanced;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RENDANOR.CmmIV.GUI
+{
+    public partial class App : Application
+    {
+    }
+}
