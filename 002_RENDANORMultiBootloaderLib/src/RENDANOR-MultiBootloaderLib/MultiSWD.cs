@@ -135,6 +135,7 @@ namespace PririNor
 
             string strResult = process.StandardOutput.ReadToEnd();
             string strError = process.StandardError.ReadToEnd();
+            process.Close();
 
             if (!strResult.Contains(expectedMessage))
             {
