@@ -166,9 +166,4 @@ public partial class Microcontroller
         Log.Clear();
         ClearBuffers(0x7F);
     }
-
-    // CAN and serial side: buffers, commands and debug sub-commands of the bus objects.
-    void ClearBuffers(ushort flags) { }
-    byte[] DispatchBus(byte[] r) => null;
-    byte[] DebugBus(byte command, byte[] data) => null;
 }
