@@ -43,7 +43,7 @@ public class Cmm4FileTests
 
     public static double Current(int adc) => adc / 65535.0 * 3.3 / 20 * 2 + 0.001;
 
-    static long[] Header(string file, out StreamingInformation information)
+    public static long[] Header(string file, out StreamingInformation information)
     {
         using var reader = new BinaryReader(File.OpenRead(file));
         Cmm4Binary.ReadHeader(reader, out long samples, out long remainder, out long trigger, out information);

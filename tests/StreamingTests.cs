@@ -24,12 +24,7 @@ public class StreamingTests : IDisposable
 
     static TriggerSettings Trigger(TriggerMode mode, double level = 0) => new() { Mode = mode, LevelSoftwareTrigger_A = level };
 
-    static long[] Header(string file, out StreamingInformation information)
-    {
-        using var reader = new BinaryReader(File.OpenRead(file));
-        Cmm4Binary.ReadHeader(reader, out long samples, out long remainder, out long trigger, out information);
-        return [samples, remainder, trigger];
-    }
+    static long[] Header(string file, out StreamingInformation information) => Cmm4FileTests.Header(file, out information);
 
     [Fact]
     public void BinaryFileHasHeaderAndRecords()
