@@ -66,6 +66,7 @@ public sealed class EthernetCanBridge : IDisposable
             }
             try { udp.Send(answer, answer.Length, new IPEndPoint(from.Address, AnswerPort)); }
             catch (SocketException) { } // nobody listens for the answer any more
+            catch (ObjectDisposedException) { return; }
         }
     }
 

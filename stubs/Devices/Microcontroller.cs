@@ -46,6 +46,10 @@ public partial class Microcontroller
             {
                 return Error(WrongLength);
             }
+            catch (Exception)
+            {
+                return Error(0xF3); // generic processing error
+            }
         }
     }
 
