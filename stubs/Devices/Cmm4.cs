@@ -194,7 +194,7 @@ public sealed class Cmm4Device : IDisposable
             byte[] data;
             try { data = streaming.Receive(ref from); }
             catch (SocketException) { continue; }
-            catch (ObjectDisposedException) { return; }
+            catch (Exception) { return; } // closed
             string message = Encoding.ASCII.GetString(data);
             switch (message)
             {

@@ -33,7 +33,7 @@ public sealed class EthernetCanBridge : IDisposable
             byte[] request;
             try { request = udp.Receive(ref from); }
             catch (SocketException) { continue; }
-            catch (ObjectDisposedException) { return; }
+            catch (Exception) { return; } // closed
             string text = Encoding.ASCII.GetString(request);
             byte[] answer;
             if (text.StartsWith("PREPARE?"))

@@ -144,6 +144,10 @@ namespace RENDANOR.CmmIV.Shared.Streaming
             {
                 // the underyling socket has been closed
             }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.OperationAborted)
+            {
+                // the underyling socket has been closed while a receive was pending (.NET on Linux)
+            }
         }
 
         private void Write(String message)
