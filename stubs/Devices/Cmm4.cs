@@ -46,6 +46,9 @@ public sealed class Cmm4Device : IDisposable
 
     public int CommandPort => commands.Port;
     public int StreamingPort => ((IPEndPoint)streaming.Client.LocalEndPoint).Port;
+    int commandPortSetting, streamingPortSetting; // the ports set by command, taken after a restart
+    public int CommandPortSetting => commandPortSetting == 0 ? CommandPort : commandPortSetting;
+    public int StreamingPortSetting => streamingPortSetting == 0 ? StreamingPort : streamingPortSetting;
 
     public Cmm4Device(int commandPort = 0, int streamingPort = 0)
     {
@@ -179,10 +182,6 @@ public sealed class Cmm4Device : IDisposable
             default: return "err unknown command";
         }
     }
-
-    int commandPortSetting, streamingPortSetting;
-    public int CommandPortSetting => commandPortSetting == 0 ? CommandPort : commandPortSetting;
-    public int StreamingPortSetting => streamingPortSetting == 0 ? StreamingPort : streamingPortSetting;
 
     static int CanId(int id, bool extended) => id >= 0 && id <= (extended ? 0x1FFFFFFF : 0x7FF) ? id : throw new ArgumentException();
 

@@ -134,7 +134,7 @@ public partial class Microcontroller
             case 0x82: // inputs read the level driven on the pin (loopback wiring)
                 return Ok([(byte)(GpioLevel.GetValueOrDefault(r[1]) ? 1 : 0)]);
             default:
-                return DispatchBus(r);
+                return DispatchCan(r);
         }
     }
 
@@ -152,7 +152,7 @@ public partial class Microcontroller
                     return Ok();
                 }
             default:
-                return DebugBus(command, data);
+                return DebugCan(command, data);
         }
     }
 

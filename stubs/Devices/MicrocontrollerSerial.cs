@@ -39,10 +39,6 @@ public partial class Microcontroller
             if ((flags & (0x04 << i)) != 0) Serial[i].Rx.Clear();
     }
 
-    byte[] DispatchBus(byte[] r) => DispatchCan(r);
-
-    byte[] DebugBus(byte command, byte[] data) => DebugCan(command, data);
-
     void Receive(SerialChannel channel, byte[] data, bool repeat = true)
     {
         if (!channel.TransceiverEnabled) return;

@@ -61,8 +61,8 @@ namespace PririNor
             stream.Write(tx, 0, tx.Length);
 
             byte[] header = Read(stream, TcpBootloaderCommands.HeaderLength);
-            TcpBootloaderCommands.CheckRxHeader(header.Concat(new byte[BigEndianBitConverter.ToUInt16(header, 2)]).ToArray());
-            return Read(stream, BigEndianBitConverter.ToUInt16(header, 2)).ToList();
+            byte[] rx = header.Concat(Read(stream, BigEndianBitConverter.ToUInt16(header, 2))).ToArray();
+            return rx.Skip(TcpBootloaderCommands.CheckRxHeader(rx)).ToList();
         }
 
         static byte[] Read(NetworkStream stream, int count)
