@@ -43,6 +43,19 @@ public class StreamingTests : IDisposable
         Assert.Equal(1.0, information.Gains[3]);
     }
 
+    [Fact]
+    public void BinaryFileKeepsTheTailOfTheStream()
+    {
+        device.SampleRateIndex = (int)SampleRate.kHz1; // 1,000 samples a second stay below UdpComm's hand-on size until Stop
+        string file = Path.Combine(dir, "tail.cmm4");
+        streaming.StartBinaryFile(file, "127.0.0.1", device.StreamingPort, device.CommandPort, Trigger(TriggerMode.NoTrigger));
+        var streamed = System.Diagnostics.Stopwatch.StartNew();
+        Thread.Sleep(1500);
+        streaming.Stop(out Exception exception);
+        Assert.Null(exception);
+        Assert.InRange(Header(file, out _)[0], streamed.ElapsedMilliseconds - 400, streamed.ElapsedMilliseconds + 200);
+    }
+
     [Theory]
     [InlineData(TriggerMode.SoftwareRisingEdge, 0.07)]
     [InlineData(TriggerMode.SoftwareFallingEdge, 0.03)]
@@ -100,7 +113,9 @@ public class StreamingTests : IDisposable
     public void SoftwareTriggerRefusedForMemoryBuffer()
     {
         streaming.StartMemoryBuffer("127.0.0.1", device.StreamingPort, device.CommandPort, Trigger(TriggerMode.SoftwareRisingEdge, 0.05));
-        streaming.Stop(out Exception exception, out _);
+        Thread.Sleep(300);
+        streaming.Stop(out Exception exception, out double[] currents);
+        Assert.Empty(currents);
         Assert.IsType<MicrocontrollerException>(exception);
         Assert.Equal("Software trigger not supported for memory buffer streaming.", exception.Message);
     }

@@ -4,7 +4,8 @@
 //  - the UDP streaming port of UdpComm/Streaming: raws, rawt, dbug start streaming to the sender, stop ends it,
 //    wdog keeps it alive; packets are a 4-byte running byte counter and 5-byte records
 //    (flags|range, u16 ADC current, u16 ADC voltage drop); "runs" while already streaming, "erro" when the output is off;
-//  - its identification message (see ModuleIdentification) sent to a UDP port of 127.0.0.1 when asked to.
+//  - its identification message (see ModuleIdentification) sent to a UDP port of 127.0.0.1 when asked to;
+//    started by hand, once a second to IdentificationPort, where the GUI's Module identification listens.
 // Currents come from a simulated source: 50 mA + 40 mA * sin(2 pi 5 Hz t).
 using System.Globalization;
 using System.Net;
@@ -15,7 +16,7 @@ namespace Rendanor.Stubs.Devices;
 
 public sealed class Cmm4Device : IDisposable
 {
-    public const int DefaultCommandPort = 55200, DefaultStreamingPort = 55201;
+    public const int DefaultCommandPort = 55200, DefaultStreamingPort = 55201, IdentificationPort = 65111;
     static readonly double[] FullScale = [19960, 1996, 199.6, 20, 2, 0.2, 0.017];
     static readonly int[] SampleRates = [500000, 250000, 100000, 50000, 10000, 1000];
     static readonly byte[] DefaultIp = [192, 168, 0, 200];
@@ -177,7 +178,7 @@ public sealed class Cmm4Device : IDisposable
             case "mrng": if (set) MinimumRange = Enum(0, 7); return $"ok {MinimumRange}";
             case "rate": if (set) SampleRateIndex = Enum(0, SampleRates.Length); return $"ok {SampleRateIndex}";
             case "utxt":
-                if (line.Length > 5) UserText = line.Substring(5).Length <= 32 ? line.Substring(5) : throw new ArgumentException();
+                if (line.Length > 4) UserText = line.Substring(5).Length <= 32 ? line.Substring(5) : throw new ArgumentException();
                 return $"ok {UserText}";
             default: return "err unknown command";
         }

@@ -17,6 +17,10 @@ if (running == null)
     Console.Error.WriteLine("usage: Devices <messy|canny|cmm4|bridge|multiswd PSEUDO-TERMINAL|tinyboot [port [module id]]>");
     return 2;
 }
+if (running is Cmm4Device cmm4)
+{
+    new Thread(() => { while (true) { cmm4.SendIdentification(Cmm4Device.IdentificationPort); Thread.Sleep(1000); } }) { IsBackground = true }.Start();
+}
 Console.WriteLine($"{device} stand-in listening on 127.0.0.1; Ctrl+C stops it.");
 Thread.Sleep(Timeout.Infinite);
 return 0;

@@ -166,8 +166,7 @@ namespace RENDANOR.CmmIV.GUI
             const string completed = "Completed.";
             if (e.Text == completed)
             {
-                Dispatcher.Invoke(() => { Mouse.OverrideCursor = null; });
-                StartConverterThread();
+                Dispatcher.Invoke(() => { Mouse.OverrideCursor = null; StartConverterThread(); });
             }
         }
 

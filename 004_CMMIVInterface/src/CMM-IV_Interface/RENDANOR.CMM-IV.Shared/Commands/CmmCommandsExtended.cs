@@ -32,7 +32,7 @@ namespace RENDANOR.CmmIV.Shared.Commands
     /// trig     software trigger                            fcur     -> values...
     /// mam      -> min mean max number                      mamr     -> min mean max number minRange maxRange
     /// mrng     minimum range                               rate     sample rate
-    /// utxt     user text (rest of the line)
+    /// utxt     user text (the rest of the line after "utxt ", which may be empty)
     /// </remarks>
     public class CmmCommandsExtended
     {

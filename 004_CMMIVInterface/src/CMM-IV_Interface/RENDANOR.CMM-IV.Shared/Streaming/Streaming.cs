@@ -146,12 +146,12 @@ namespace RENDANOR.CmmIV.Shared.Streaming
         {
             if (streamingMode == StreamingMode.MemoryBuffer && IsSoftwareTrigger(triggerSettings.Mode))
             {
-                Shutdown(new MicrocontrollerException("Software trigger not supported for memory buffer streaming."));
+                throw new MicrocontrollerException("Software trigger not supported for memory buffer streaming.");
             }
 
             if (IsHardwareTrigger(triggerSettings.Mode) && (onOffMode != OnOffMode.AlwaysOn && onOffMode != OnOffMode.Int))
             {
-                Shutdown(new MicrocontrollerException("OnOffMode must be set to ALWAYS ON or INT in order to use hardware trigger."));
+                throw new MicrocontrollerException("OnOffMode must be set to ALWAYS ON or INT in order to use hardware trigger.");
             }
         }
 
@@ -348,7 +348,7 @@ namespace RENDANOR.CmmIV.Shared.Streaming
 
             try
             {
-                if (RawDataWriter != null && IsRunning())
+                if (RawDataWriter != null)
                 {
                     RawDataWriter.Write(data);
                     RawDataWriter.Flush();

@@ -73,8 +73,12 @@ namespace RENDANOR.CmmIV.Shared.Streaming
                 UdpListener.Close();
             }
 
-            RxDataHandler(RxBuffer.ToArray());
+            var remainder = RxBuffer.ToArray();
             RxBuffer.Clear();
+            if (remainder.Length > 0)
+            {
+                RxDataHandler(remainder);
+            }
         }
 
         protected void OnTimedEvent(Object source, ElapsedEventArgs e)
@@ -129,8 +133,9 @@ namespace RENDANOR.CmmIV.Shared.Streaming
                     RxBuffer.AddRange(payload);
                     if (RxBuffer.Count >= RxBuffer.Capacity - 4000) // 800 samples
                     {
-                        RxDataHandler(RxBuffer.ToArray());
+                        var records = RxBuffer.ToArray();
                         RxBuffer.Clear();
+                        RxDataHandler(records);
                     }
                 }
 
