@@ -134,6 +134,7 @@ public class Cmm4FileTests
     [Fact]
     public void CalibrationRoundTripAndParseErrors()
     {
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // the file is written and read in the invariant culture all the same
         string calFile = Path.Combine(Dir, "in.cal"), outFile = Path.Combine(Dir, "out.cal");
         var lines = new List<string> { "CalibrationDate = 2026-11-30" };
         for (int i = 0; i < 7; i++) { lines.Add($"Gain[{i}] = {1 + i / 100.0:0.00}".Replace(',', '.')); lines.Add($"Offset[{i}] = -0.00{i}"); }
@@ -142,7 +143,7 @@ public class Cmm4FileTests
         Assert.True(Calibration.Deserialize(bytes, outFile));
         string[] written = File.ReadAllLines(outFile);
         Assert.Equal("CalibrationDate=2026-11-30", written[0]);
-        Assert.Contains("Gain[6] = " + 1.06.ToString(), written);
+        Assert.Contains("Gain[6] = 1.06", written);
         Assert.Equal(bytes, Calibration.Serialize(outFile));
 
         void Fails(string message, Func<List<string>, List<string>> change)

@@ -197,6 +197,9 @@ public class MesSyCanTests : IClassFixture<MesSyFixture>, IDisposable
         CommandsMicrocontroller.SsvManipulateFrame(comm, Uc, header, SsvFrameManipulation.Delete, out affected);
         CommandsMicrocontroller.SsvManipulateFrame(comm, Uc, header, SsvFrameManipulation.Delete, out int none);
         Assert.Equal((2, 0), (affected, none));
+
+        CommandsMicrocontroller.SsvReadResults(comm, Uc, new SsvHeader(true, 0x18DAF110, Can2), out rxHeader, out _);
+        Assert.Equal((true, 0x18DAF110u, Can2), (rxHeader.IsExtendedId, rxHeader.RxId, rxHeader.Controller));
     }
 
     [Fact]

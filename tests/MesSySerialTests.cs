@@ -59,6 +59,10 @@ public class MesSySerialTests : IClassFixture<MesSyFixture>, IDisposable
     {
         CommandsMicrocontroller.ConfigureSerialRepeater(comm, Uc, new SerialRepeater { ObjectIndex = 1, Controller = SerialController.Serial2, ExpectedData = [0x3C, 0x00], Mask = [0xFF, 0x00], Echo = [0xAA, 0xBB] });
         CommandsMicrocontroller.SendSerialData(comm, Uc, SerialController.Serial2, [0x3C, 0x12]);
+        Assert.Equal(new byte[] { 0x3C, 0x12, 0xAA, 0xBB }, Read(SerialController.Serial2)); // enabled as configured
+
+        CommandsMicrocontroller.SetRunStateSerialRepeater(comm, Uc, false);
+        CommandsMicrocontroller.SendSerialData(comm, Uc, SerialController.Serial2, [0x3C, 0x12]);
         Assert.Equal(new byte[] { 0x3C, 0x12 }, Read(SerialController.Serial2));
 
         CommandsMicrocontroller.SetRunStateSerialRepeater(comm, Uc, true);

@@ -46,6 +46,25 @@ public class UcCoreBootTests
     }
 
     [Fact]
+    public void HexFromObjcopyStartsASectionAtAGapOnly()
+    {
+        static Section Block(uint address, int length) => new(address, Enumerable.Range(0, length).Select(i => (byte)i).ToList());
+        static (uint, int)[] ReadThroughObjcopy(string name, params Section[] sections)
+        {
+            var file = new ProgrammingFile();
+            file.Sections.AddRange(sections);
+            string srec = TempFile(name + ".srec"), hex = TempFile(name + ".hex");
+            new SrecWriter().Write(srec, file, "S0Record=test");
+            Process.Start("/usr/bin/objcopy", $"-I srec -O ihex \"{srec}\" \"{hex}\"").WaitForExit();
+            return new HexReader().Read(new[] { hex }).Sections.Select(s => (s.StartAddress, s.Data.Count)).ToArray();
+        }
+
+        // A gap up to the next 64 KiB segment, and data running on across one.
+        Assert.Equal(new[] { (0x08000000u, 256), (0x08010000u, 64) }, ReadThroughObjcopy("gap", Block(0x08000000, 256), Block(0x08010000, 64)));
+        Assert.Equal(new[] { (0x0800FF00u, 512) }, ReadThroughObjcopy("across", Block(0x0800FF00, 512)));
+    }
+
+    [Fact]
     public void ElfIsReadThroughObjcopy()
     {
         string source = TempFile("app.c"), elf = TempFile("app.elf");

@@ -100,7 +100,7 @@ public partial class Microcontroller
                 {
                     var channel = Serial[SerialIndex(r[2])];
                     int patternLength = r[3], echoLength = r[4];
-                    channel.Repeaters[r[1]] = (false, r.Skip(9).Take(patternLength).ToArray(), r.Skip(9 + patternLength).Take(patternLength).ToArray(),
+                    channel.Repeaters[r[1]] = ((r[2] & 1) != 0, r.Skip(9).Take(patternLength).ToArray(), r.Skip(9 + patternLength).Take(patternLength).ToArray(),
                                                r.Skip(9 + 2 * patternLength).Take(echoLength).ToArray());
                     return Ok();
                 }

@@ -51,8 +51,8 @@ namespace RENDANOR.CmmIV.Shared
                 var lines = new List<string> { "CalibrationDate=" + calibrationDate + Environment.NewLine };
                 for (int i = 0; i < gains.Length; i++)
                 {
-                    lines.Add(string.Format("Gain[{0}] = {1}", i, Math.Round(gains[i], 6)));
-                    lines.Add(string.Format("Offset[{0}] = {1}", i, Math.Round(offsets[i], 6)));
+                    lines.Add(string.Format(CultureInfo.InvariantCulture, "Gain[{0}] = {1}", i, Math.Round(gains[i], 6)));
+                    lines.Add(string.Format(CultureInfo.InvariantCulture, "Offset[{0}] = {1}", i, Math.Round(offsets[i], 6)));
                 }
                 File.WriteAllLines(calFile, lines.ToArray());
 

@@ -891,7 +891,7 @@ namespace RENDANOR.MesSyII.Lib
 				if (resultIndex == 0)
 				{
 					resultsAvailable = resultsAvailableInner;
-					ssvHeaderRx = new SsvHeader((headerController & (1 << 7)) == (1 << 7), headerId, (CanController)(headerController & (1 << 4)));
+					ssvHeaderRx = new SsvHeader((headerController & (1 << 7)) == (1 << 7), headerId, (CanController)((headerController & (1 << 4)) >> 4));
 				}
 				results.Add(new SsvResult(readIndex, signalId, timestamp, errorCount, comparisonBranchAndFlag, comparisonResult, actualValue, comparisonValueA, comparisonValueB));
 			}
@@ -1270,7 +1270,7 @@ namespace RENDANOR.MesSyII.Lib
 			int maxDataLen = 64;
 			if (dataLen > maxDataLen)
 			{
-				Error.Throw(Source, "Serial data length is limited to {0} bytes.", dataLen);
+				Error.Throw(Source, "Serial data length is limited to {0} bytes.", maxDataLen);
 			}
 			byte options = (byte)(SerialBase.GetControllerIndex(serialController) | (1 << 3));
 			options |= 1 << 0;	// enable dynamic checksum

@@ -137,7 +137,6 @@ namespace RENDANOR.UcCoreBoot.Lib
                     // Extended linear address
                     case 0x04:
                         baseOffset = ((uint)BigEndianBitConverter.ToUInt16(data, 4) << 16);
-                        sectionAddressTemp = baseOffset; // Reset
                         break;
                     // Start linear address
                     case 0x05:
