@@ -73,11 +73,18 @@ namespace RENDANOR.CmmIV.Shared.Streaming
                 UdpListener.Close();
             }
 
-            var remainder = RxBuffer.ToArray();
+            HandOnRxBuffer();
+        }
+
+        // The buffer is emptied before its records are handed on, so that a handler which stops streaming
+        // (and so closes) does not get the same records again.
+        private void HandOnRxBuffer()
+        {
+            var records = RxBuffer.ToArray();
             RxBuffer.Clear();
-            if (remainder.Length > 0)
+            if (records.Length > 0)
             {
-                RxDataHandler(remainder);
+                RxDataHandler(records);
             }
         }
 
@@ -133,9 +140,7 @@ namespace RENDANOR.CmmIV.Shared.Streaming
                     RxBuffer.AddRange(payload);
                     if (RxBuffer.Count >= RxBuffer.Capacity - 4000) // 800 samples
                     {
-                        var records = RxBuffer.ToArray();
-                        RxBuffer.Clear();
-                        RxDataHandler(records);
+                        HandOnRxBuffer();
                     }
                 }
 
