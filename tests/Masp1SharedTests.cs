@@ -25,6 +25,35 @@ public class Masp1SharedTests
         Assert.Equal(2, Wad.ExtractAllLumps(wad));
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(work, "APP.bin")));
         Assert.Throws<ArgumentException>(() => Wad.ExtractLump(wad, "NONE"));
+        using (File.OpenRead(wad)) // another reader has the file open: listing and extracting only read it
+            Assert.Equal(new byte[] { 4, 5 }, Wad.ExtractLump(wad, Wad.GetLumpNames(wad)[1]));
+    }
+
+    [Fact]
+    public void WadFromAnotherToolExtractsEveryLumpInsideItsFolder()
+    {
+        // A map WAD repeats lump names; a name may hold a path separator.
+        var lumps = new (string Name, byte[] Data)[] { ("MAP01", [1]), ("THINGS", [2]), ("MAP02", [3]), ("THINGS", [4]), ("../OUT", [5]) };
+        string parent = Directory.CreateTempSubdirectory("wad").FullName, work = Directory.CreateDirectory(Path.Combine(parent, "maps")).FullName;
+        string wad = Path.Combine(work, "maps.wad");
+        using (var writer = new BinaryWriter(File.Create(wad)))
+        {
+            writer.Write("PWAD"u8);
+            writer.Write(lumps.Length);
+            writer.Write(12 + lumps.Length);
+            foreach (var lump in lumps) writer.Write(lump.Data);
+            for (int i = 0; i < lumps.Length; i++)
+            {
+                writer.Write(12 + i);
+                writer.Write(1);
+                writer.Write(Encoding.ASCII.GetBytes(lumps[i].Name.PadRight(8, '\0')));
+            }
+        }
+        Assert.Equal(5, Wad.ExtractAllLumps(wad));
+        Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(Path.Combine(work, "THINGS.bin")));
+        Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(Path.Combine(work, "THINGS.1.bin")));
+        Assert.Equal(new byte[] { 5 }, File.ReadAllBytes(Path.Combine(work, ".._OUT.bin")));
+        Assert.False(File.Exists(Path.Combine(parent, "OUT.bin")));
     }
 
     [Fact]

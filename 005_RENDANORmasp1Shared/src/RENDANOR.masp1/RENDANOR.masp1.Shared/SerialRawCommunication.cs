@@ -37,7 +37,17 @@ namespace RENDANOR.masp1.Shared
             SerialComm.Handshake = Handshake.None;
             SerialComm.ReadTimeout = -1;
             SerialComm.WriteTimeout = 100;
-            SerialComm.Open();
+            try
+            {
+                SerialComm.Open();
+            }
+            catch
+            {
+                // Not connected: a later Connect tries again.
+                SerialComm.Dispose();
+                SerialComm = null;
+                throw;
+            }
         }
 
         public void SendReceive(byte[] txData, int numberBytesToReceive, int rxTimeout, out byte[] rxData)

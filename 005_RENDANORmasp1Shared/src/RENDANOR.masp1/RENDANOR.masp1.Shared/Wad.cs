@@ -116,7 +116,7 @@ namespace RENDANOR.masp1.Shared
         public static List<string> GetLumpNames(string wadFile)
         {
             List<string> lumpNames = new List<string>();
-            using (BinaryReader reader = new BinaryReader(File.Open(wadFile, FileMode.Open)))
+            using (BinaryReader reader = new BinaryReader(File.OpenRead(wadFile)))
             {
                 List<LumpDirectoryEntry> directory = ReadDirectory(reader);
                 foreach (LumpDirectoryEntry lumpInfo in directory)
@@ -130,22 +130,23 @@ namespace RENDANOR.masp1.Shared
         public static int ExtractAllLumps(string wadFile)
         {
             List<string> allLumps = GetLumpNames(wadFile);
-            foreach(string lump in allLumps)
+            for (int index = 0; index < allLumps.Count; index++)
             {
-                ExtractLumpToFile(wadFile, lump);
+                // A name that stands more than once (as in map WADs) is extracted once for each entry.
+                ExtractLumpToFile(wadFile, allLumps[index], allLumps.Take(index).Count(lump => lump == allLumps[index]));
             }
             return allLumps.Count;
         }
 
-        public static byte[] ExtractLump(string wadFile, string lumpName)
+        public static byte[] ExtractLump(string wadFile, string lumpName, int occurrence = 0)
         {
-            using (BinaryReader reader = new BinaryReader(File.Open(wadFile, FileMode.Open)))
+            using (BinaryReader reader = new BinaryReader(File.OpenRead(wadFile)))
             {
                 List<LumpDirectoryEntry> directory = ReadDirectory(reader);
                 byte[] returnArray = null;
                 foreach (LumpDirectoryEntry lumpInfo in directory)
                 {
-                    if (lumpInfo.LumpName == lumpName)
+                    if (lumpInfo.LumpName == lumpName && occurrence-- == 0)
                     {
                         reader.BaseStream.Position = lumpInfo.Offset;
                         returnArray = reader.ReadBytes(lumpInfo.Size);
@@ -160,9 +161,11 @@ namespace RENDANOR.masp1.Shared
             }
         }
 
-        public static void ExtractLumpToFile(string wadFile, string lumpName)
+        public static void ExtractLumpToFile(string wadFile, string lumpName, int occurrence = 0)
         {
-            File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(wadFile), lumpName + ".bin"), ExtractLump(wadFile, lumpName));
+            // The file stays in the WAD's folder: characters a file name cannot hold (path separators) become '_'.
+            string fileName = string.Join("_", lumpName.Split(Path.GetInvalidFileNameChars())) + (occurrence > 0 ? "." + occurrence : "") + ".bin";
+            File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(wadFile), fileName), ExtractLump(wadFile, lumpName, occurrence));
         }
 
         private static bool CheckLumpName(string lumpName)
