@@ -79,6 +79,15 @@ public class MultiSwdTests : IDisposable
     }
 
     [Fact]
+    public void VerboseToolRunsToItsEnd()
+    {
+        string tool = Path.Combine(Directory.CreateTempSubdirectory("tool").FullName, "verbose");
+        File.WriteAllText(tool, "#!/bin/sh\nhead -c 300000 /dev/zero | tr '\\0' .\nhead -c 300000 /dev/zero | tr '\\0' . >&2\necho\necho Option bytes updated successfully.\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        Assert.True(Task.Run(() => MultiSwd.ClearOptionBytesOfActiveController(tool)).Wait(30000));
+    }
+
+    [Fact]
     public void ActivateControllerAndClearOptionBytes()
     {
         MultiSwd.ActivateController(pty.Program, 5);
@@ -127,6 +136,7 @@ public class MultiSwdTests : IDisposable
     {
         var serial = new SerialRawCommunication();
         Assert.Throws<ArgumentException>(() => serial.Connect(pty.Program));
+        Assert.ThrowsAny<Exception>(() => serial.Connect(pty.Program + ".missing|9600"));
         serial.Connect(pty.Program + "|9600");
         serial.SendReceive(Encoding.ASCII.GetBytes("ver\r"), 8, 1000, out byte[] rx);
         Assert.Equal("ACKV1.3\r", Encoding.ASCII.GetString(rx));
@@ -153,5 +163,7 @@ public class EthernetCanBridgeTests
         bridge.FlashPages = 1; // the next image does not fit
         var e = Assert.Throws<Exception>(() => Udp.Update("127.0.0.1", TestImages.TinyImg("ECB1", 3000)));
         Assert.Equal("Microcontroller error, write failed.", e.Message);
+        bridge.FlashPages = 120; // the ports of the failed update are free again
+        Udp.Update("127.0.0.1", image);
     }
 }

@@ -51,5 +51,7 @@ public class SpiMesSyTests : IClassFixture<MesSyFixture>
         Assert.Equal("Module ID in image file not matching.", refused.Message);
         e = Assert.Throws<Exception>(() => SpiMesSyClassic.Update("127.0.0.1", TestImages.TinyImg("FDCN", 64), 2, 2, true));
         Assert.Equal("[CommandsMicrocontroller] Invalid key.", e.Message);
+        refused = Assert.Throws<ArgumentException>(() => SpiMesSyClassic.Update("127.0.0.1", TestImages.TinyImg("IIcl", 60), 2, 2, false));
+        Assert.Equal("Invalid image file.", refused.Message);
     }
 }

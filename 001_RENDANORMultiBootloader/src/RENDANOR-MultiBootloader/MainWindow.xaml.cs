@@ -882,7 +882,7 @@ namespace QualaRix
         private void UpdateLog(string text, params object[] arguments)
         {
             var time = $"[{DateTime.Now:HH:mm:ss.fff}] ";
-            Dispatcher.Invoke(() => TextBoxLog.Text += (string.Format(time + text, arguments) + Environment.NewLine));
+            Dispatcher.Invoke(() => TextBoxLog.Text += (time + (arguments.Length > 0 ? string.Format(text, arguments) : text) + Environment.NewLine));
             Dispatcher.Invoke(() => TextBoxLog.ScrollToEnd());
         }
 

@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using RENDANOR.masp1.Shared;
 using RENDANOR.masp1.Shared.Base;
 
@@ -131,10 +132,12 @@ namespace PririNor
 
             process.StartInfo = startInfo;
             process.Start();
-            process.WaitForExit();
 
+            // Both pipes are read while the tool runs, so that a full pipe does not stop it.
+            Task<string> error = process.StandardError.ReadToEndAsync();
             string strResult = process.StandardOutput.ReadToEnd();
-            string strError = process.StandardError.ReadToEnd();
+            string strError = error.Result;
+            process.WaitForExit();
             process.Close();
 
             if (!strResult.Contains(expectedMessage))

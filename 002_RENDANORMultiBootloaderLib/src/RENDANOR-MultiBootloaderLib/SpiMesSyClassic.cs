@@ -54,7 +54,10 @@ namespace PririNor
 
         static void CheckImageAndConnect(string connectionString, byte[] data)
         {
-            CheckImage(data);
+            if (!CheckImage(data))
+            {
+                throw new ArgumentException("Invalid image file.");
+            }
             Comm = new CommunicationMesSy();
             Comm.Connect(connectionString);
         }

@@ -25,15 +25,20 @@ namespace PririNor
             IPEndPoint endPoint = new IPEndPoint(IPAddress.Any, 55112);
             UdpComm udpComm = new UdpComm(clientTx, clientRx, endPoint);
 
-            Prepare(udpComm);
-            Write(udpComm, flashImage);
-            Verify(udpComm);
+            try
+            {
+                Prepare(udpComm);
+                Write(udpComm, flashImage);
+                Verify(udpComm);
 
-            PublishMessage("Update completed.");
-            PublishMessage("Application will be programmed automatically on next power-up.");
-
-            clientTx.Close();
-            clientRx.Close();
+                PublishMessage("Update completed.");
+                PublishMessage("Application will be programmed automatically on next power-up.");
+            }
+            finally
+            {
+                clientTx.Close();
+                clientRx.Close();
+            }
         }
 
         static void Prepare(UdpComm udpComm)
