@@ -129,6 +129,8 @@ public class Cmm4FileTests
         Exporter.Start(file, false);
         lines = File.ReadAllLines(Path.ChangeExtension(file, "tdms"));
         Assert.Single(lines, l => l.StartsWith("channel "));
+        Exporter.Start(file, true);
+        Assert.Equal(4, File.ReadAllLines(Path.ChangeExtension(file, "tdms")).Count(l => l.StartsWith("channel ")));
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using RENDANOR.CmmIV.Shared;
 using RENDANOR.CmmIV.Shared.Base;
 using RENDANOR.CmmIV.Shared.Streaming;
@@ -107,6 +109,34 @@ public class StreamingTests : IDisposable
         streaming.Stop(out exception, out double[] remaining);
         Assert.Null(exception);
         Assert.NotEmpty(remaining);
+        var information = Cmm4FileTests.Information();
+        Assert.Equal(Conversion.CalculateCurrent(information, 0x03_0007), Conversion.CalculateCurrent(information, 0x93_0007)); // flags above the range
+    }
+
+    [Fact]
+    public void BadDatagramOrUnreachablePortEndsStreaming()
+    {
+        using (var port = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            // A streaming port that answers with a datagram whose record is incomplete.
+            streaming.StartMemoryBuffer("127.0.0.1", ((IPEndPoint)port.Client.LocalEndPoint).Port, device.CommandPort, Trigger(TriggerMode.NoTrigger));
+            IPEndPoint client = null;
+            port.Receive(ref client);
+            port.Send(new byte[] { 0, 0, 0, 0, 1, 2 }, 6, client);
+            WaitUntil(() => !streaming.IsRunning());
+            Thread.Sleep(300); // until the receive has shut streaming down
+            streaming.Stop(out Exception exception);
+            Assert.Equal("Incomplete record detected.", exception.Message);
+        }
+
+        int closed;
+        using (var port = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            closed = ((IPEndPoint)port.Client.LocalEndPoint).Port;
+        streaming.StartMemoryBuffer("127.0.0.1", closed, device.CommandPort, Trigger(TriggerMode.NoTrigger));
+        WaitUntil(() => !streaming.IsRunning());
+        Thread.Sleep(300);
+        streaming.Stop(out Exception refused);
+        Assert.IsType<SocketException>(refused);
     }
 
     [Fact]

@@ -7,7 +7,7 @@ namespace RENDANOR.CmmIV.GUI
     {
         public static bool CheckInputForTryParse(string text)
         {
-            string allowedChars = "0123456789" + CultureInfo.CurrentUICulture.NumberFormat.NumberDecimalSeparator;
+            string allowedChars = "0123456789" + CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             foreach (char character in text)
             {
                 if (!allowedChars.Contains(character))

@@ -28,7 +28,7 @@ namespace RENDANOR.CmmIV.Shared
 
         public static double CalculateCurrent(StreamingInformation streamingInformation, int rawCurrentInt32)
         {
-            int i = (rawCurrentInt32 >> 16) & 0xFF;
+            int i = (rawCurrentInt32 >> 16) & 0x0F;
             int u = rawCurrentInt32 & 0x0000_FFFF;
             return CalculateCurrent(streamingInformation.HardwareRevision, i, u, streamingInformation.Gains, streamingInformation.Offsets);
         }

@@ -12,8 +12,8 @@ namespace RENDANOR.CmmIV.Shared.Export
         public static void Start(String binFile, Boolean writeAllChannels)
         {
             Start(export: new TdmsExport(), exportOptions: new ExportOptions(
-                inputBinary: binFile, downSampleRate: DownSampleRate.NoDownsampling, writeLog: writeAllChannels,
-                writeAllChannels: false, ignoreTriggerEvent: true, additionalText: String.Empty));
+                inputBinary: binFile, downSampleRate: DownSampleRate.NoDownsampling, writeLog: false,
+                writeAllChannels: writeAllChannels, ignoreTriggerEvent: true, additionalText: String.Empty));
         }
 
         public static void Start(IExport export, ExportOptions exportOptions)
@@ -67,13 +67,13 @@ namespace RENDANOR.CmmIV.Shared.Export
                         progress = currentProgress;
                     }
 
-                    var remaining = (Int32)(numberSamples - counterSamples);
+                    var remaining = numberSamples - counterSamples;
                     if (remaining > chunkCounter)
                     {
                         remaining = chunkCounter;
                     }
 
-                    var data = binaryReader.ReadBytes(5 * remaining);
+                    var data = binaryReader.ReadBytes(5 * (Int32)remaining);
 
                     Double[] currents;
                     Byte[] ranges, flags;

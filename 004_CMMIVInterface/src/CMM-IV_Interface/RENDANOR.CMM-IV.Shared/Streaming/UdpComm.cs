@@ -125,6 +125,7 @@ namespace RENDANOR.CmmIV.Shared.Streaming
                     if ((receiveBytes.Length - 4) % 5 != 0)
                     {
                         Shutdown(new MicrocontrollerException("Incomplete record detected."));
+                        return;
                     }
 
                     // Check byte counter
@@ -133,6 +134,7 @@ namespace RENDANOR.CmmIV.Shared.Streaming
                     if (receivedByteCounter != ExpectedByteCounter)
                     {
                         Shutdown(new MicrocontrollerException($"Byte counter mismatch (received: 0x{receivedByteCounter:X8}, expected: 0x{ExpectedByteCounter:X8}, {(receivedByteCounter - ExpectedByteCounter):n0} bytes missing)"));
+                        return;
                     }
 
                     var payload = receiveBytes.Skip(4);
@@ -157,6 +159,11 @@ namespace RENDANOR.CmmIV.Shared.Streaming
             catch (SocketException e) when (e.SocketErrorCode == SocketError.OperationAborted)
             {
                 // the underyling socket has been closed while a receive was pending (.NET on Linux)
+            }
+            catch (SocketException e)
+            {
+                // e.g. the remote port is unreachable
+                Shutdown(e);
             }
         }
 
