@@ -61,6 +61,10 @@ public class MesSyCanTests : IClassFixture<MesSyFixture>, IDisposable
         CommandsMicrocontroller.SetCanFilter(comm, Uc, new CanFilter(false, Can1, [0x123], [0x18DAF110]));
         CommandsMicrocontroller.SendCanMessage(comm, Uc, [Message(0x100, 1), Message(0x123, 2), Message(0x18DAF110, 3)]);
         Assert.Equal(new uint[] { 0x123, 0x18DAF110 }, Read(Can1).Select(m => m.Id));
+        var masks = Enumerable.Repeat(new uint[] { 0x18DAF100, 0x1FFFFF00 }, 14).SelectMany(pair => pair).ToList(); // all 14 filter banks of a controller
+        CommandsMicrocontroller.SetCanFilter(comm, Uc, new CanFilter(false, Can1, masks, [], [], [], [], [], [], []));
+        CommandsMicrocontroller.SendCanMessage(comm, Uc, [Message(0x100, 1), Message(0x18DAF1F1, 2)]);
+        Assert.Equal(new uint[] { 0x18DAF1F1 }, Read(Can1).Select(m => m.Id));
         CommandsMicrocontroller.SetCanFilter(comm, Uc, new CanFilter(true, Can1, [], []));
 
         CommandsMicrocontroller.SendCanMessage(comm, Uc, [Message(0x10, 1), Message(0x11, 2)]);
@@ -96,6 +100,10 @@ public class MesSyCanTests : IClassFixture<MesSyFixture>, IDisposable
         CommandsMicrocontroller.ReadCanMessages(comm, Uc, Can1, 5, out _, out _, out _, out int serialized, out int remaining, out List<CanFdMessage> rest, 0x10);
         Assert.Equal((1, 0, 0x10u), (serialized, remaining, rest[0].Id));
         Assert.Empty(Read(Can2));
+
+        CommandsMicrocontroller.SendCanMessage(comm, Uc, new CanFdMessage(Can1, false, 0x7DF, (byte)8)); // a remote frame
+        var remote = Read(Can1).Single();
+        Assert.Equal((true, false), (remote.Rtr, remote.Esi));
 
         CommandsMicrocontroller.ControlCanStreaming(comm, Uc, Can2, true, true);
         Assert.True(uc.Can[1].Streaming);
@@ -194,12 +202,17 @@ public class MesSyCanTests : IClassFixture<MesSyFixture>, IDisposable
         CommandsMicrocontroller.SsvReadResults(comm, Uc, header, out _, out results);
         Assert.Equal(0u, results[0].NumberReceivedMessages);
         Assert.Null(results[0].Minimum);
+        Assert.True(results[0].Equals(results[0]));
+        Assert.False(results[0].Equals(null));
         CommandsMicrocontroller.SsvManipulateFrame(comm, Uc, header, SsvFrameManipulation.Delete, out affected);
         CommandsMicrocontroller.SsvManipulateFrame(comm, Uc, header, SsvFrameManipulation.Delete, out int none);
         Assert.Equal((2, 0), (affected, none));
 
         CommandsMicrocontroller.SsvReadResults(comm, Uc, new SsvHeader(true, 0x18DAF110, Can2), out rxHeader, out _);
         Assert.Equal((true, 0x18DAF110u, Can2), (rxHeader.IsExtendedId, rxHeader.RxId, rxHeader.Controller));
+
+        var built = new SsvTest { Id = 0x400, Messages = ["double: 0,1.5", "uint: le,0,8,12"] }.BuildMessages();
+        Assert.Equal(new[] { 8, 1 }, built.Select(m => m.Data.Length)); // each message as long as its own signals
     }
 
     [Fact]
@@ -241,6 +254,12 @@ public class MesSyCanTests : IClassFixture<MesSyFixture>, IDisposable
             CommandsMicrocontroller.SendCanMessage(canny, 1, Message(0x55, 1));
             CommandsMicrocontroller.ReadCanMessages(canny, 1, Can1, 10, out List<CanFdMessage> messages);
             Assert.Equal(0x55u, messages.Single().Id);
+
+            // An answer longer than one TCP segment.
+            for (uint i = 0; i < 100; i += 50)
+                CommandsMicrocontroller.SendCanMessage(canny, 1, Enumerable.Range((int)i, 50).Select(id => Message((uint)id, 1, 2, 3, 4, 5, 6, 7, 8)).ToList());
+            CommandsMicrocontroller.ReadCanMessages(canny, 1, Can1, 100, out messages);
+            Assert.Equal(Enumerable.Range(0, 100).Select(id => (uint)id), messages.Select(m => m.Id));
         }
         finally
         {

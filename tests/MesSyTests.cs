@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using RENDANOR.masp1.Shared;
 using RENDANOR.MesSyII.Lib;
 using Rendanor.Stubs.Devices;
 using Xunit;
@@ -60,6 +63,11 @@ public class MesSyTests : IClassFixture<MesSyFixture>, IDisposable
         Assert.Contains("Connection string must contain 2 values", e.Message);
         // Nothing listens on 127.0.0.2: the connection is refused.
         Assert.ThrowsAny<Exception>(() => new CommunicationMesSy().Connect("127.0.0.2 -1 1 0 false"));
+        var canny = new CommunicationCANny();
+        Assert.ThrowsAny<Exception>(() => canny.Connect("127.0.0.2 1000"));
+        canny.Connect("127.0.0.1 1000"); // the refused attempt is not taken as a connection
+        CommandsMicrocontroller.ReadSystemInfo(canny, 1, false, out SystemInformation _);
+        canny.Disconnect();
     }
 
     [Fact]
@@ -151,5 +159,44 @@ public class MesSyTests : IClassFixture<MesSyFixture>, IDisposable
         Assert.Throws<Exception>(() => CommandsMicrocontroller.BootloaderWriteFlash(comm, 1, 0, new byte[4], "guess"));
         Assert.Throws<Exception>(() => CommandsMicrocontroller.BootloaderReadFlash(comm, 1, 1, 0, "guess", out _));
         Assert.Throws<Exception>(() => CommandsMicrocontroller.BootloaderReset(comm, 1, "guess"));
+    }
+}
+
+// Without the MesSy fixture: these tests serve the system port themselves.
+[Collection("Fixed device ports")]
+public class MesSySystemPortTests
+{
+    [Fact]
+    public void SecondSystemPortAndRefusedDataPort()
+    {
+        using (var fallback = new MesSyDevice(MesSyDevice.SystemPort + 1)) // the first system port refuses
+        {
+            var comm = new CommunicationMesSy();
+            comm.Connect("127.0.0.1 -1 1 0 FALSE");
+            CommandsMicrocontroller.ReadSystemInfo(comm, 1, false, out SystemInformation _);
+            comm.Disconnect();
+        }
+
+        // A system port that hands out a data port where nothing listens.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int closed = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var system = new TcpListener(IPAddress.Loopback, MesSyDevice.SystemPort);
+        system.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        system.Start();
+        Task.Run(() =>
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                using var client = system.AcceptTcpClient();
+                client.GetStream().Write(new byte[8].Concat(BigEndianBitConverter.GetBytes((ushort)closed)).Concat(BigEndianBitConverter.GetBytes(1u)).Concat(new byte[15]).ToArray());
+                client.GetStream().ReadByte();
+            }
+        });
+        var refused = new CommunicationMesSy();
+        Assert.ThrowsAny<Exception>(() => refused.Connect("127.0.0.1 -1 1 0 FALSE"));
+        Assert.ThrowsAny<Exception>(() => refused.Connect("127.0.0.1 -1 1 0 FALSE")); // tried again, not taken as connected
+        system.Stop();
     }
 }

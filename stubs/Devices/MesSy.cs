@@ -101,7 +101,7 @@ public sealed class MesSyDevice : IDisposable
 
 public sealed class CannyDevice : IDisposable
 {
-    public const int Port = 65000;
+    public const int Port = 65000, SegmentSize = 1448;
     public readonly Microcontroller Controller = new Microcontroller(1);
     readonly Server server;
 
@@ -114,7 +114,12 @@ public sealed class CannyDevice : IDisposable
             byte[] header = Server.ReadExactly(stream, 4);
             if (header[0] != 'F' || header[1] != 'D') return;
             byte[] answer = Controller.Handle(Server.ReadExactly(stream, Be.ToU16(header, 2)));
-            stream.Write(Encoding.ASCII.GetBytes("fd").Concat(Be.U16(answer.Length)).Concat(answer).ToArray());
+            byte[] reply = Encoding.ASCII.GetBytes("fd").Concat(Be.U16(answer.Length)).Concat(answer).ToArray();
+            for (int sent = 0; sent < reply.Length; sent += SegmentSize) // a long answer comes in several TCP segments
+            {
+                if (sent > 0) Thread.Sleep(10);
+                stream.Write(reply, sent, Math.Min(SegmentSize, reply.Length - sent));
+            }
         }
     }
 

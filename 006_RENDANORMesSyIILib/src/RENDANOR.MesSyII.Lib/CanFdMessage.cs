@@ -197,7 +197,7 @@ namespace RENDANOR.MesSyII.Lib
             uint timeStamp = BigEndianBitConverter.ToUInt32(rx, index);
             index += 4;
 
-            return new CanFdMessage((CanController)deviceIdx, isExtended, fdMode, brs, rtr, idBuffer, data, timeStamp);
+            return new CanFdMessage((CanController)deviceIdx, isExtended, fdMode, brs, false, idBuffer, data, timeStamp) { Rtr = rtr };
         }
     }
 }

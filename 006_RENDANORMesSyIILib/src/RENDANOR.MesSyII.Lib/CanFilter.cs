@@ -120,8 +120,8 @@ namespace RENDANOR.MesSyII.Lib
             if (HasRemainder(values[0]) || HasRemainder(values[2]) || HasRemainder(values[4]) || HasRemainder(values[6]))
                 Error.Throw(Source, "List configuration invalid.");
 
-            if (CalculateTotal(values[0], values[1], values[2], values[3]) > cap
-            || CalculateTotal(values[4], values[5], values[6], values[7]) > cap)
+            if (CalculateTotal(values[0] / 2, values[1], values[2] / 2, values[3]) > cap
+            || CalculateTotal(values[4] / 2, values[5], values[6] / 2, values[7]) > cap) // masks count in id/mask pairs
             {
                 Error.Throw(Source, "Number of usable filter registers per CAN controller is limited to {0}.", cap);
             }

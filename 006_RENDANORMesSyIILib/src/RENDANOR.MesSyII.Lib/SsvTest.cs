@@ -44,6 +44,7 @@ namespace RENDANOR.MesSyII.Lib
             foreach (string intMessage in Messages)
             {
                 messageBuffer = new byte[64];
+                maxBitCounter = 0;
 
                 foreach (string signal_ in intMessage.Split(';'))
                 {

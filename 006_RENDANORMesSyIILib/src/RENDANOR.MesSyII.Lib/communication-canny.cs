@@ -73,9 +73,17 @@ namespace RENDANOR.MesSyII.Lib
             // Open TCP connection
 
             TcpSocket = new TcpClient() { NoDelay = true };
-            if (!TcpSocket.ConnectAsync(ip, 65000).Wait(timeoutMs))
+            try
             {
-                Error.Throw(Source, "TCP connection timeout to {0}:{1}.", ip, 65000);
+                if (!TcpSocket.ConnectAsync(ip, 65000).Wait(timeoutMs))
+                {
+                    Error.Throw(Source, "TCP connection timeout to {0}:{1}.", ip, 65000);
+                }
+            }
+            catch
+            {
+                Disconnect(); // not connected: a later Connect tries again
+                throw;
             }
 
             // Configure stream
@@ -164,7 +172,16 @@ namespace RENDANOR.MesSyII.Lib
 
             // Receive user data.
             var rxUserData = new byte[len];
-            TcpStream.Read(rxUserData, 0, rxUserData.Length);
+            for (int received = 0; received < rxUserData.Length; )
+            {
+                // A long reply arrives in several TCP segments.
+                int read = TcpStream.Read(rxUserData, received, rxUserData.Length - received);
+                if (read == 0)
+                {
+                    Error.Throw(Source, "Connection closed by remote host.");
+                }
+                received += read;
+            }
 
             rxData = rxUserData.ToArray();
         }

@@ -275,10 +275,18 @@ namespace RENDANOR.MesSyII.Lib
             TcpClient commSocket = new TcpClient();
             commSocket.SendTimeout = timeoutMs;
             commSocket.ReceiveTimeout = timeoutMs;
-            if (!commSocket.ConnectAsync(sbRioIp, commPort).Wait(timeoutMs)
-                && !commSocket.ConnectAsync(sbRioIp, commPort + 1).Wait(timeoutMs))
+            if (!TryConnect(commSocket, sbRioIp, commPort, timeoutMs))
             {
-                Error.Throw(Source, "Failed to open system ports 0x{0:X4}/0x{1:x4}).", commPort, commPort + 1);
+                // The second system port is tried with a new client.
+                commSocket.Close();
+                commSocket = new TcpClient();
+                commSocket.SendTimeout = timeoutMs;
+                commSocket.ReceiveTimeout = timeoutMs;
+                if (!TryConnect(commSocket, sbRioIp, commPort + 1, timeoutMs))
+                {
+                    commSocket.Close();
+                    Error.Throw(Source, "Failed to open system ports 0x{0:X4}/0x{1:x4}).", commPort, commPort + 1);
+                }
             }
 
             // Send connection request
@@ -348,14 +356,40 @@ namespace RENDANOR.MesSyII.Lib
             TcpSocket.SendTimeout = timeoutMs;
             TcpSocket.ReceiveTimeout = timeoutMs;
             TcpSocket.NoDelay = true;
-            if (!TcpSocket.ConnectAsync(sbRioIp, tcpPort).Wait(timeoutMs))
+            try
             {
-                Error.Throw(Source, "TCP connection timeout to {0}:{1}.", sbRioIp, tcpPort);
+                if (!TcpSocket.ConnectAsync(sbRioIp, tcpPort).Wait(timeoutMs))
+                {
+                    Error.Throw(Source, "TCP connection timeout to {0}:{1}.", sbRioIp, tcpPort);
+                }
+            }
+            catch
+            {
+                Disconnect(); // not connected: a later Connect tries again
+                throw;
             }
 
             TcpStream = TcpSocket.GetStream();
 
             return tcpPort;
+        }
+
+        //! \brief      Connect within the timeout.
+        //! \param[in]  client      TCP client.
+        //! \param[in]  host        IP/Host name.
+        //! \param[in]  port        TCP port.
+        //! \param[in]  timeoutMs   Timeout (ms).
+        //! \return     False if the connection is refused or times out.
+        private static bool TryConnect(TcpClient client, string host, int port, int timeoutMs)
+        {
+            try
+            {
+                return client.ConnectAsync(host, port).Wait(timeoutMs);
+            }
+            catch (AggregateException)
+            {
+                return false;
+            }
         }
 
         //! \brief      Parse cluster.

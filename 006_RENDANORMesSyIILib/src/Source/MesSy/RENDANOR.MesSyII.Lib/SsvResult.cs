@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace RENDANOR.MesSyII.Lib
 {
@@ -103,6 +104,8 @@ namespace RENDANOR.MesSyII.Lib
         /// <returns>True if objects are identical.</returns>
         public bool Equals(SsvResult other)
         {
+            if (other == null)
+                return false;
             if (SignalId != other.SignalId)
                 return false;
             if (NumberReceivedMessages != other.NumberReceivedMessages)
@@ -115,11 +118,11 @@ namespace RENDANOR.MesSyII.Lib
                 return false;
             if (FrameNumberOfMaximumValue != other.FrameNumberOfMaximumValue)
                 return false;
-            if (!FirstLimitViolation.Equals(other.FirstLimitViolation))
+            if (!EqualityComparer<SsvValue>.Default.Equals(FirstLimitViolation, other.FirstLimitViolation))
                 return false;
-            if (!Minimum.Equals(other.Minimum))
+            if (!EqualityComparer<SsvValue>.Default.Equals(Minimum, other.Minimum))
                 return false;
-            if (!Maximum.Equals(other.Maximum))
+            if (!EqualityComparer<SsvValue>.Default.Equals(Maximum, other.Maximum))
                 return false;
             return true;
         }
