@@ -67,16 +67,26 @@ public class UcCoreBootTests
     [Fact]
     public void ElfIsReadThroughObjcopy()
     {
-        string source = TempFile("app.c"), elf = TempFile("app.elf");
+        string source = TempFile("app.c");
         File.WriteAllText(source, "const unsigned int table[8] = {1,2,3,4,5,6,7,8}; void _start(void) { for (;;) {} }\n");
-        var gcc = Process.Start("gcc", $"-nostdlib -static -fno-asynchronous-unwind-tables -Wl,--build-id=none -Wl,-Ttext=0x08000000 -o \"{elf}\" \"{source}\"");
-        gcc.WaitForExit();
-        Assert.Equal(0, gcc.ExitCode);
+        string Elf(string folder, uint address)
+        {
+            string elf = Path.Combine(Directory.CreateDirectory(TempFile(folder)).FullName, "app.elf");
+            var gcc = Process.Start("gcc", $"-nostdlib -static -fno-asynchronous-unwind-tables -Wl,--build-id=none -Wl,-Ttext=0x{address:X8} -o \"{elf}\" \"{source}\"");
+            gcc.WaitForExit();
+            Assert.Equal(0, gcc.ExitCode);
+            return elf;
+        }
+        string elf = Elf("boot", 0x08000000);
         ProgrammingFile file = new ElfReader().Read(new[] { elf }, "objcopy=/usr/bin/objcopy,alignment=4");
         Assert.NotEmpty(file.Sections);
         Assert.Equal(0x08000000u, file.Sections[0].StartAddress);
         Assert.Contains("StartAddress=0x08000000", file.Metadata);
         Assert.Throws<ArgumentException>(() => new ElfReader().Read(new[] { elf }));
+
+        // Two files of the same name in two folders.
+        file = new ElfReader().Read(new[] { elf, Elf("app", 0x08010000) }, "objcopy=/usr/bin/objcopy,alignment=4");
+        Assert.Contains(file.Sections, s => s.StartAddress == 0x08010000u);
     }
 
     [Fact]
@@ -133,6 +143,21 @@ public class UcCoreBootTests
         IProgrammingFileReader reader = kind == "hex" ? new HexReader() : new SrecReader();
         var error = Assert.Throws<ParserException>(() => reader.Read(new[] { path }));
         Assert.Equal(message, error.Message);
+    }
+
+    [Fact]
+    public void DataFromAddressZeroAndAdjacentFiles()
+    {
+        // Records from address 0 on (a type-04 record sets the upper address to 0), then a second file right behind the first.
+        string hex = TempFile("zero.hex"), srec = TempFile("zero.srec"), next = TempFile("next.hex");
+        File.WriteAllText(hex, ":020000040000FA\n:0400000001020304F2\n:0400040005060708DE\n:00000001FF\n");
+        File.WriteAllText(srec, "S3090000000001020304EC\nS3090000000405060708D8\nS70500000000FA\n");
+        File.WriteAllText(next, ":020000040000FA\n:040008000A0B0C0DC6\n:00000001FF\n");
+        foreach (var file in new[] { new HexReader().Read(new[] { hex, next }, "alignment=4"), new SrecReader().Read(new[] { srec }) })
+        {
+            Assert.Equal(0u, file.Sections[0].StartAddress);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, file.Sections[0].Data);
+        }
     }
 
     [Fact]

@@ -46,7 +46,7 @@ namespace RENDANOR.UcCoreBoot.Lib
                 // Parse output filename
                 string elfTempFile = Path.GetFileName(file);
                 elfTempFile = Path.ChangeExtension(elfTempFile, "srec");
-                elfTempFile = Path.Combine(Path.GetTempPath(), elfTempFile);
+                elfTempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "_" + elfTempFile); // one temp file for each input file, whatever its name
                 elfTempFiles.Add(elfTempFile);
 
                 // Prepare process

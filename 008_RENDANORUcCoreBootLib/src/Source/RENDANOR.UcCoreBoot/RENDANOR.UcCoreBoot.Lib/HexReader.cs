@@ -81,6 +81,7 @@ namespace RENDANOR.UcCoreBoot.Lib
             // Prepare
             bool readerTerminated = false;
             uint baseOffset = 0;
+            bool baseOffsetSet = false;
             uint startLinearAddress = 0;
             uint sectionAddress = 0;
             uint sectionAddressTemp = 0;
@@ -112,11 +113,11 @@ namespace RENDANOR.UcCoreBoot.Lib
                 {
                     // Data
                     case 0x00:
-                        if ((baseOffset == 0) && throwError)
+                        if (!baseOffsetSet && throwError)
                         {
                             ParserTools.ThrowError(indexLine, "Extended linear address not set");
                         }
-                        if (sectionAddress == 0)
+                        if (sectionData.Count == 0) // first record of a section, also at address 0
                         {
                             sectionAddress = linearAddress;
                         }
@@ -137,6 +138,7 @@ namespace RENDANOR.UcCoreBoot.Lib
                     // Extended linear address
                     case 0x04:
                         baseOffset = ((uint)BigEndianBitConverter.ToUInt16(data, 4) << 16);
+                        baseOffsetSet = true;
                         break;
                     // Start linear address
                     case 0x05:

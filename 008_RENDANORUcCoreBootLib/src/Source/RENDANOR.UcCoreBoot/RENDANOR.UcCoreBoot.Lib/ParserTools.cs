@@ -75,11 +75,11 @@ namespace RENDANOR.UcCoreBoot.Lib
                         temp = programmingFile.Sections[indexB];
                         uint startAddressB = temp.StartAddress;
                         uint endAddressB = temp.StartAddress + (uint)temp.Data.Count;
-                        if ((startAddressA >= startAddressB) && (startAddressA <= endAddressB))
+                        if ((startAddressA >= startAddressB) && (startAddressA < endAddressB)) // end addresses are exclusive
                         {
                             throw new ArgumentException(string.Format("Sections {0} and {1} overlap (start) (0x{2:X8}-0x{3:X8}, 0x{4:X8}-0x{5:X8}).", indexA, indexB, startAddressA, endAddressA, startAddressB, endAddressB));
                         }
-                        if ((endAddressA >= startAddressB) && (endAddressA <= endAddressB))
+                        if ((endAddressA > startAddressB) && (endAddressA <= endAddressB))
                         {
                             throw new ArgumentException(string.Format("Sections {0} and {1} overlap (end) (0x{2:X8}-0x{3:X8}, 0x{4:X8}-0x{5:X8}).", indexA, indexB, startAddressA, endAddressA, startAddressB, endAddressB));
                         }

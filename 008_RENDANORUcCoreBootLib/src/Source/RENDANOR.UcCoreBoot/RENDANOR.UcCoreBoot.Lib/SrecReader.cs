@@ -128,7 +128,7 @@ namespace RENDANOR.UcCoreBoot.Lib
                             rowAddress = BigEndianBitConverter.ToUInt32(data, 2);
 
                             // Update internals
-                            if (sectionAddress == 0)
+                            if (sectionData.Count == 0) // first record of a section, also at address 0
                             {
                                 sectionAddress = rowAddress;
                                 sectionAddressTemp = rowAddress;
