@@ -196,7 +196,7 @@ namespace RENDANOR.CmmIV.GUI
         #region ***  methods                             ********************
         private void UpdateStatus(string text, params object[] arguments)
         {
-            LabelStatus.Content = string.Format("[{0:HH:mm:ss}] ", DateTime.Now) + string.Format(text, arguments);
+            LabelStatus.Content = string.Format("[{0:HH:mm:ss}] ", DateTime.Now) + (arguments.Length > 0 ? string.Format(text, arguments) : text);
         }
 
         private void LockControls(bool isStart)
