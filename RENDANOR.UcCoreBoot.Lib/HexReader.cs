@@ -84,7 +84,7 @@ namespace RENDANOR.UcCoreBoot.Lib
             bool baseOffsetSet = false;
             uint startLinearAddress = 0;
             uint sectionAddress = 0;
-            uint sectionAddressTemp = 0;
+            uint expectedAddress = 0;
             List<byte> sectionData = new List<byte>();
 
             // Open file
@@ -121,14 +121,14 @@ namespace RENDANOR.UcCoreBoot.Lib
                         {
                             sectionAddress = linearAddress;
                         }
-                        if (linearAddress != sectionAddressTemp)
+                        if (linearAddress != expectedAddress)
                         {
                             ParserTools.AddSection(sectionAddress, ref sectionData, ref programmingFile);
-                            sectionAddressTemp = linearAddress;
+                            expectedAddress = linearAddress;
                             sectionAddress = linearAddress;
                         }
                         linearAddress += byteCount;
-                        sectionAddressTemp += byteCount;
+                        expectedAddress += byteCount;
                         sectionData.AddRange(data.Skip(4).Take(byteCount));
                         break;
                     // EOF
@@ -199,7 +199,7 @@ namespace RENDANOR.UcCoreBoot.Lib
             }
 
             // Validate length
-            if (line.Length != (1 + 2 + 4 + 2 + 2 + (2 * (int)dataBytes[0])))
+            if (line.Length != (1 + 2 + 4 + 2 + 2 + (2 * dataBytes[0])))
             {
                 ParserTools.ThrowError(indexLine, "Invalid line length detected");
             }

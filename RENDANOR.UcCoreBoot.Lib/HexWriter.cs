@@ -48,7 +48,7 @@ namespace RENDANOR.UcCoreBoot.Lib
                 while (dataIndex < section.Data.Count)
                 {
                     // Prepare
-                    internalCount = totalCount - dataIndex; // How mucht bytes left to write
+                    internalCount = totalCount - dataIndex; // How many bytes are left to write
                     if (internalCount > 16) // Maximal 16 bytes per line
                     {
                         internalCount = 16;
@@ -141,7 +141,7 @@ namespace RENDANOR.UcCoreBoot.Lib
             record.Add(0x02);
             record.AddRange(BigEndianBitConverter.GetBytes((ushort)0x0000));
             record.Add(0x04);
-            record.AddRange(BigEndianBitConverter.GetBytes((ushort)upper));
+            record.AddRange(BigEndianBitConverter.GetBytes(upper));
             return CreateRecordLine(record);
         }
 
@@ -156,7 +156,7 @@ namespace RENDANOR.UcCoreBoot.Lib
             record.Add(0x04);
             record.AddRange(BigEndianBitConverter.GetBytes((ushort)0x0000));
             record.Add(0x05);
-            record.AddRange(BigEndianBitConverter.GetBytes((uint)startAddress));
+            record.AddRange(BigEndianBitConverter.GetBytes(startAddress));
             return CreateRecordLine(record);
         }
 

@@ -76,7 +76,7 @@ namespace RENDANOR.UcCoreBoot.Lib
             startAddress = 0;
             bool readerTerminated = false;
             uint rowAddress = 0;
-            uint sectionAddressTemp = 0;
+            uint expectedAddress = 0;
             uint sectionAddress = 0;
             List<byte> sectionData = new List<byte>();
 
@@ -131,17 +131,17 @@ namespace RENDANOR.UcCoreBoot.Lib
                             if (sectionData.Count == 0) // first record of a section, also at address 0
                             {
                                 sectionAddress = rowAddress;
-                                sectionAddressTemp = rowAddress;
+                                expectedAddress = rowAddress;
                             }
-                            if (rowAddress != sectionAddressTemp)
+                            if (rowAddress != expectedAddress)
                             {
                                 ParserTools.AddSection(sectionAddress, ref sectionData, ref programmingFile);
                                 sectionAddress = rowAddress;
-                                sectionAddressTemp = rowAddress;
+                                expectedAddress = rowAddress;
                             }
                             uint dataByteCount = (uint)dataRecord.Length;
                             rowAddress += dataByteCount;
-                            sectionAddressTemp += dataByteCount;
+                            expectedAddress += dataByteCount;
 
                             // Store
                             sectionData.AddRange(dataRecord);

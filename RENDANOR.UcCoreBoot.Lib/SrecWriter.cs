@@ -94,8 +94,8 @@ namespace RENDANOR.UcCoreBoot.Lib
                 while (dataIndex < totalCount)
                 {
                     // Prepare
-                    int currentCount = totalCount - dataIndex; // How mucht bytes left to write
-                    if (currentCount > 16) // Maximal 16 records per line
+                    int currentCount = totalCount - dataIndex; // How many bytes are left to write
+                    if (currentCount > 16) // Maximal 16 bytes per line
                     {
                         currentCount = 16;
                     }
