@@ -70,9 +70,9 @@ namespace RENDANOR.masp1.Shared
                 if (SerialComm.BytesToRead > 0)
                 {
                     int numberBytesToRead = numberBytesToReceive - offset;
-                    int businessBytesRead = SerialComm.Read(rxData, offset, numberBytesToRead);
+                    int bytesRead = SerialComm.Read(rxData, offset, numberBytesToRead);
 
-                    offset += businessBytesRead;
+                    offset += bytesRead;
                     if (offset >= numberBytesToReceive)
                     {
                         break;

@@ -13,11 +13,10 @@ namespace RENDANOR.masp1.Shared
                 throw new Exception("Object to serialize cannot be null.");
             }
 
-            var ss = new System.Xml.Serialization.XmlSerializer(data.GetType());
             using (XmlWriter writer = XmlWriter.Create(filePath, settings))
             {
-                System.Xml.Serialization.XmlSerializer mySerializer = new System.Xml.Serialization.XmlSerializer(typeof(T));
-                mySerializer.Serialize(writer, data);
+                System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(T));
+                serializer.Serialize(writer, data);
             }
         }
 
@@ -25,8 +24,8 @@ namespace RENDANOR.masp1.Shared
         {
             using (XmlReader reader = XmlReader.Create(filename))
             {
-                System.Xml.Serialization.XmlSerializer mySerializer = new System.Xml.Serialization.XmlSerializer(typeof(T));
-                return (T)mySerializer.Deserialize(reader);
+                System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(T));
+                return (T)serializer.Deserialize(reader);
             }
         }
 
