@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 ////////////////////////////////////////////////////////////////////////////////////////////////////
-//! \file interface-communication.cs
+//! \file ICommunication.cs
 //!
 //! \brief      Interface - Communication.
 //!

@@ -8,7 +8,7 @@ using RENDANOR.masp1.Shared;
 using RENDANOR.masp1.Shared.Base;
 
 ////////////////////////////////////////////////////////////////////////////////////////////////////
-//! \file communication-messy2.cs
+//! \file CommunicationMesSy.cs
 //!
 //! \brief      Communication - MesSy II.
 //!

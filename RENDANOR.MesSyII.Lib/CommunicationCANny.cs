@@ -7,7 +7,7 @@ using RENDANOR.masp1.Shared;
 using RENDANOR.masp1.Shared.Base;
 
 ////////////////////////////////////////////////////////////////////////////////////////////////////
-//! \file communication-canny.cs
+//! \file CommunicationCANny.cs
 //!
 //! \brief      Communication - Cannyboard.
 //!
