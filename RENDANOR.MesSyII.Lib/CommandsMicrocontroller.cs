@@ -657,10 +657,10 @@ namespace RENDANOR.MesSyII.Lib
 			CanSetRunStateObject(comm, controller, 0x17, resetAllValues, resetAllValues, enableAll, !enableAll, enableAll, !enableAll, new CanObjectRunState[0]);
 		}
 
-		public static void CanReadMessageCounter(ICommunication comm, byte controller, CanController canController, byte objectIndex, out CanMessgeCounterResponse canMessgeCounterResponse)
+		public static void CanReadMessageCounter(ICommunication comm, byte controller, CanController canController, byte objectIndex, out CanMessageCounterResponse canMessageCounterResponse)
 		{
-			canMessgeCounterResponse = new CanMessgeCounterResponse();
-			CanReadMessageCounter(comm, controller, canController, false, objectIndex, false, (uint)0, out canMessgeCounterResponse.ObjectEnabled, out canMessgeCounterResponse.Counter, out canMessgeCounterResponse.LastMessage);
+			canMessageCounterResponse = new CanMessageCounterResponse();
+			CanReadMessageCounter(comm, controller, canController, false, objectIndex, false, (uint)0, out canMessageCounterResponse.ObjectEnabled, out canMessageCounterResponse.Counter, out canMessageCounterResponse.LastMessage);
 		}
 
 		public static void CanReadMessageCounter(ICommunication comm, byte controller, CanController canController, byte objectIndex, out bool objectEnabled, out uint counterValue, out CanFdMessage lastMessage)
@@ -668,10 +668,10 @@ namespace RENDANOR.MesSyII.Lib
 			CanReadMessageCounter(comm, controller, canController, false, objectIndex, false, (uint)0, out objectEnabled, out counterValue, out lastMessage);
 		}
 
-		public static void CanReadMessageCounter(ICommunication comm, byte controller, CanController canController, bool isExtendedId, uint id, out CanMessgeCounterResponse canMessgeCounterResponse)
+		public static void CanReadMessageCounter(ICommunication comm, byte controller, CanController canController, bool isExtendedId, uint id, out CanMessageCounterResponse canMessageCounterResponse)
 		{
-			canMessgeCounterResponse = new CanMessgeCounterResponse();
-			CanReadMessageCounter(comm, controller, canController, true, (Byte)0, isExtendedId, id, out canMessgeCounterResponse.ObjectEnabled, out canMessgeCounterResponse.Counter, out canMessgeCounterResponse.LastMessage);
+			canMessageCounterResponse = new CanMessageCounterResponse();
+			CanReadMessageCounter(comm, controller, canController, true, (Byte)0, isExtendedId, id, out canMessageCounterResponse.ObjectEnabled, out canMessageCounterResponse.Counter, out canMessageCounterResponse.LastMessage);
 		}
 
 		public static void CanReadMessageCounter(ICommunication comm, byte controller, CanController canController, bool isExtendedId, uint id, out bool objectEnabled, out uint counterValue, out CanFdMessage lastMessage)

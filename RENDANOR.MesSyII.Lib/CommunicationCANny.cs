@@ -161,8 +161,8 @@ namespace RENDANOR.MesSyII.Lib
             TcpStream.Read(rxHeader, 0, rxHeader.Length);
 
             // Parse signature.
-            string sig = Encoding.ASCII.GetString(rxHeader, 0, 2);
-            if (sig != Signature.ToLower())
+            string signature = Encoding.ASCII.GetString(rxHeader, 0, 2);
+            if (signature != Signature.ToLower())
             {
                 Error.Throw(Source, "Invalid signature read.");
             }

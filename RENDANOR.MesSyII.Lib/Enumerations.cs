@@ -152,7 +152,7 @@ namespace RENDANOR.MesSyII.Lib
         Bit2 = 0x03
     }
 
-    public enum SerialWorldLength
+    public enum SerialWordLength
     {
         Bit8 = 0x00,
         Bit9 = 0x01
@@ -176,7 +176,7 @@ namespace RENDANOR.MesSyII.Lib
         LsbFirst = 0x01
     }
 
-    public enum SsvComparisionMode
+    public enum SsvComparisonMode
     {
         InWindowClosedInterval = 0x00,
         OutOfWindowClosedInterval = 0x01,

@@ -26,7 +26,7 @@ namespace RENDANOR.MesSyII.Lib
         /// <summary>
         /// Word length.
         /// </summary>
-        public SerialWorldLength WordLength;
+        public SerialWordLength WordLength;
 
         /// <summary>
         /// Parity option.
@@ -54,7 +54,7 @@ namespace RENDANOR.MesSyII.Lib
         {
             SerialController = SerialController.Serial1;
             Baudrate = 19200;
-            WordLength = SerialWorldLength.Bit8;
+            WordLength = SerialWordLength.Bit8;
             Parity = SerialParity.None;
             StopBit = SerialStopbit.Bit1;
             Mode = LinMode.Raw;
@@ -70,7 +70,7 @@ namespace RENDANOR.MesSyII.Lib
         /// <param name="stopBit">Stop bit option.</param>
         /// <param name="mode">Mode (raw or LIN).</param>
         public SerialConfiguration(SerialController serialController, uint baudrate,
-            SerialWorldLength wordLength, SerialParity parity, SerialStopbit stopBit, LinMode mode)
+            SerialWordLength wordLength, SerialParity parity, SerialStopbit stopBit, LinMode mode)
         {
             SerialController = serialController;
             Baudrate = baudrate;
@@ -91,7 +91,7 @@ namespace RENDANOR.MesSyII.Lib
         /// <returns>Serial port configuration data in byte format.</returns>
         public static byte[] Serialize(SerialConfiguration configuration)
         {
-            var wordLength = configuration.WordLength == SerialWorldLength.Bit8 ? 8 : 9;
+            var wordLength = configuration.WordLength == SerialWordLength.Bit8 ? 8 : 9;
 
             var parity = (byte)'n';
 

@@ -8,7 +8,7 @@ namespace RENDANOR.MesSyII.Lib
     {
         public SsvDataType DataType;
         public uint SignalId;
-        public SsvComparisionMode ComparisonMode;
+        public SsvComparisonMode ComparisonMode;
         public UInt16 StartBit;
         public double CompareValueA;
         public double CompareValueB;
@@ -17,7 +17,7 @@ namespace RENDANOR.MesSyII.Lib
         {
             DataType = SsvDataType.SinglePrecision;
         }
-        public SsvSignalFloatingPoint(SsvDataType dataType, uint signalId, SsvComparisionMode comparisonMode, UInt16 startBit, float compareValueA, float compareValueB)
+        public SsvSignalFloatingPoint(SsvDataType dataType, uint signalId, SsvComparisonMode comparisonMode, UInt16 startBit, float compareValueA, float compareValueB)
         {
             DataType = dataType;
             SignalId = signalId;
@@ -26,7 +26,7 @@ namespace RENDANOR.MesSyII.Lib
             CompareValueA = compareValueA;
             CompareValueB = compareValueB;
         }
-        public SsvSignalFloatingPoint(SsvDataType dataType, uint signalId, SsvComparisionMode comparisonMode, UInt16 startBit, double compareValueA, double compareValueB)
+        public SsvSignalFloatingPoint(SsvDataType dataType, uint signalId, SsvComparisonMode comparisonMode, UInt16 startBit, double compareValueA, double compareValueB)
         {
             DataType = dataType;
             SignalId = signalId;

@@ -8,7 +8,7 @@ namespace RENDANOR.MesSyII.Lib
     {
         public SsvDataType DataType;
         public uint SignalId;
-        public SsvComparisionMode ComparisonMode;
+        public SsvComparisonMode ComparisonMode;
         public UInt16 StartBit;
         public byte LengthBits;
         public SsvBitOrder BitOrder;
@@ -19,7 +19,7 @@ namespace RENDANOR.MesSyII.Lib
         {
             DataType = SsvDataType.SignedInteger;
         }
-        public SsvSignalInteger(SsvDataType dataType, uint signalId, SsvComparisionMode comparisonMode, UInt16 startBit, byte lengthBits, SsvBitOrder bitOrder, uint compareValueA, uint compareValueB)
+        public SsvSignalInteger(SsvDataType dataType, uint signalId, SsvComparisonMode comparisonMode, UInt16 startBit, byte lengthBits, SsvBitOrder bitOrder, uint compareValueA, uint compareValueB)
         {
             DataType = dataType;
             SignalId = signalId;
@@ -31,7 +31,7 @@ namespace RENDANOR.MesSyII.Lib
             CompareValueB = (Int32)compareValueB;
         }
 
-        public SsvSignalInteger(SsvDataType dataType, uint signalId, SsvComparisionMode comparisonMode, UInt16 startBit, byte lengthBits, SsvBitOrder bitOrder, Int32 compareValueA, Int32 compareValueB)
+        public SsvSignalInteger(SsvDataType dataType, uint signalId, SsvComparisonMode comparisonMode, UInt16 startBit, byte lengthBits, SsvBitOrder bitOrder, Int32 compareValueA, Int32 compareValueB)
         {
             DataType = dataType;
             SignalId = signalId;

@@ -41,14 +41,14 @@ namespace RENDANOR.MesSyII.Lib
             int maxBitCounter = 0;
             int bytes;
 
-            foreach (string intMessage in Messages)
+            foreach (string message in Messages)
             {
                 messageBuffer = new byte[64];
                 maxBitCounter = 0;
 
-                foreach (string signal_ in intMessage.Split(';'))
+                foreach (string signal in message.Split(';'))
                 {
-                    bitCounter = EncodeSignal(signal_, ref messageBuffer);
+                    bitCounter = EncodeSignal(signal, ref messageBuffer);
 
                     if (bitCounter > maxBitCounter)
                         maxBitCounter = bitCounter;
@@ -90,7 +90,7 @@ namespace RENDANOR.MesSyII.Lib
                 case "uint":
                     if (settings.Length == 4)
                     {
-                        string endianette = settings[0].Trim().ToLower();
+                        string endianness = settings[0].Trim().ToLower();
                         int startBit = int.Parse(settings[1]);
                         int bits = int.Parse(settings[2]);
                         string valueString = settings[3];
@@ -124,11 +124,11 @@ namespace RENDANOR.MesSyII.Lib
 
                         bool isLittleEndian;
 
-                        if (endianette == "le")
+                        if (endianness == "le")
                         {
                             isLittleEndian = true;
                         }
-                        else if (endianette == "be")
+                        else if (endianness == "be")
                         {
                             isLittleEndian = false;
                         }

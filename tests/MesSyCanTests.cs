@@ -152,7 +152,7 @@ public class MesSyCanTests : IClassFixture<MesSyFixture>, IDisposable
         CommandsMicrocontroller.CanConfigureMessageManipulationObject(comm, Uc, new CanMessageManipulation { ObjectIndex = 0, ObjectIndexResidualBus = 0, Controller = Can1, Mode = CanMessageManipulationMode.Counter, FieldLength = 4, StartByte = 0 });
 
         CommandsMicrocontroller.SendCanMessage(comm, Uc, [Message(0x200, 1), Message(0x300, 0x10, 0x55)]);
-        CommandsMicrocontroller.CanReadMessageCounter(comm, Uc, Can1, 0, out CanMessgeCounterResponse counter);
+        CommandsMicrocontroller.CanReadMessageCounter(comm, Uc, Can1, 0, out CanMessageCounterResponse counter);
         Assert.Equal((false, 0u), (counter.ObjectEnabled, counter.Counter));
         Assert.Equal(new uint[] { 0x200, 0x300 }, Read(Can1).Select(m => m.Id)); // repeater and counter not running yet
 
@@ -182,8 +182,8 @@ public class MesSyCanTests : IClassFixture<MesSyFixture>, IDisposable
     public void SsvSignalsAreEvaluated()
     {
         var header = new SsvHeader(false, 0x400, Can1);
-        CommandsMicrocontroller.SsvAddSignal(comm, Uc, header, new SsvSignalInteger(SsvDataType.UnsignedInteger, 7, SsvComparisionMode.InWindowClosedInterval, 0, 8, SsvBitOrder.LsbFirst, 10u, 20u));
-        CommandsMicrocontroller.SsvAddSignal(comm, Uc, header, new SsvSignalFloatingPoint(SsvDataType.SinglePrecision, 8, SsvComparisionMode.InWindowOpenInterval, 8, 0.0f, 2.0f));
+        CommandsMicrocontroller.SsvAddSignal(comm, Uc, header, new SsvSignalInteger(SsvDataType.UnsignedInteger, 7, SsvComparisonMode.InWindowClosedInterval, 0, 8, SsvBitOrder.LsbFirst, 10u, 20u));
+        CommandsMicrocontroller.SsvAddSignal(comm, Uc, header, new SsvSignalFloatingPoint(SsvDataType.SinglePrecision, 8, SsvComparisonMode.InWindowOpenInterval, 8, 0.0f, 2.0f));
         foreach (byte value in new byte[] { 12, 25, 15 })
             CommandsMicrocontroller.SendCanMessage(comm, Uc, Message(0x400, new[] { value }.Concat(BitConverter.GetBytes(value / 10f)).ToArray()));
 

@@ -33,7 +33,7 @@ public class MesSySerialTests : IClassFixture<MesSyFixture>, IDisposable
     {
         CommandsMicrocontroller.ConfigureSerialInterface(comm, Uc, new SerialConfiguration
         {
-            SerialController = SerialController.Serial2, Baudrate = 19200, WordLength = SerialWorldLength.Bit9, Parity = SerialParity.Even, StopBit = SerialStopbit.Bit15, Mode = LinMode.Master,
+            SerialController = SerialController.Serial2, Baudrate = 19200, WordLength = SerialWordLength.Bit9, Parity = SerialParity.Even, StopBit = SerialStopbit.Bit15, Mode = LinMode.Master,
         });
         var channel = uc.Serial[1];
         Assert.Equal((19200u, (byte)9, (byte)'e', (byte)15, (byte)LinMode.Master), (channel.Baudrate, channel.WordLength, channel.Parity, channel.StopBits, channel.Mode));

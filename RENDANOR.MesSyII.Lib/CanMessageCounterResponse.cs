@@ -1,16 +1,16 @@
 namespace RENDANOR.MesSyII.Lib
 {
-    public class CanMessgeCounterResponse
+    public class CanMessageCounterResponse
     {
         public bool ObjectEnabled;
         public uint Counter;
         public CanFdMessage LastMessage;
 
-        public CanMessgeCounterResponse()
+        public CanMessageCounterResponse()
         {
         }
 
-        public CanMessgeCounterResponse(bool objectEnabled, uint counter, CanFdMessage lastMessage)
+        public CanMessageCounterResponse(bool objectEnabled, uint counter, CanFdMessage lastMessage)
         {
             ObjectEnabled = objectEnabled;
             Counter = counter;
