@@ -787,51 +787,51 @@ namespace RENDANOR.MesSyII.Lib
 		public static void SsvAddSignal(ICommunication comm, byte controller, SsvHeader ssvHeader, SsvSignalFloatingPoint ssvSignalFloatingPoint)
 		{
 			SsvDataType dataType = ssvSignalFloatingPoint.DataType;
-			IEnumerable<byte> rx = SerializeSsvHeader(0, ssvHeader).Concat(BigEndianBitConverter.GetBytes(ssvSignalFloatingPoint.SignalId)).Concat(new byte[2] { (byte)dataType, (byte)ssvSignalFloatingPoint.ComparisonMode }).Concat(BigEndianBitConverter.GetBytes(ssvSignalFloatingPoint.StartBit)).Concat(new byte[2]);
+			IEnumerable<byte> tx = SerializeSsvHeader(0, ssvHeader).Concat(BigEndianBitConverter.GetBytes(ssvSignalFloatingPoint.SignalId)).Concat(new byte[2] { (byte)dataType, (byte)ssvSignalFloatingPoint.ComparisonMode }).Concat(BigEndianBitConverter.GetBytes(ssvSignalFloatingPoint.StartBit)).Concat(new byte[2]);
 			switch (dataType)
 			{
 				case SsvDataType.DoublePrecision:
-					rx = rx.Concat(BitConverter.GetBytes(ssvSignalFloatingPoint.CompareValueA)).Concat(BitConverter.GetBytes(ssvSignalFloatingPoint.CompareValueB));
+					tx = tx.Concat(BitConverter.GetBytes(ssvSignalFloatingPoint.CompareValueA)).Concat(BitConverter.GetBytes(ssvSignalFloatingPoint.CompareValueB));
 					break;
 				case SsvDataType.SinglePrecision:
-					rx = rx.Concat(BitConverter.GetBytes((float)ssvSignalFloatingPoint.CompareValueA)).Concat(new byte[4]).Concat(BitConverter.GetBytes((float)ssvSignalFloatingPoint.CompareValueB)).Concat(new byte[4]);
+					tx = tx.Concat(BitConverter.GetBytes((float)ssvSignalFloatingPoint.CompareValueA)).Concat(new byte[4]).Concat(BitConverter.GetBytes((float)ssvSignalFloatingPoint.CompareValueB)).Concat(new byte[4]);
 					break;
 				default:
 					throw new ArgumentException("Invalid SSV data type.");
 			}
-			rx = rx.Concat(new byte[12]);
-			byte[] tx;
-			comm.SendReceive(rx.ToList(), out tx, controller);
-			CheckAnswer(tx, 0);
+			tx = tx.Concat(new byte[12]);
+			byte[] rx;
+			comm.SendReceive(tx.ToList(), out rx, controller);
+			CheckAnswer(rx, 0);
 		}
 
 		public static void SsvAddSignal(ICommunication comm, byte controller, SsvHeader ssvHeader, SsvSignalInteger ssvSignalInteger)
 		{
 			SsvDataType dataType = ssvSignalInteger.DataType;
-			IEnumerable<byte> rx = SerializeSsvHeader(0, ssvHeader).Concat(BigEndianBitConverter.GetBytes(ssvSignalInteger.SignalId)).Concat(new byte[2] { (byte)dataType, (byte)ssvSignalInteger.ComparisonMode }).Concat(BigEndianBitConverter.GetBytes(ssvSignalInteger.StartBit)).Concat(new byte[2] { ssvSignalInteger.LengthBits, (byte)ssvSignalInteger.BitOrder });
+			IEnumerable<byte> tx = SerializeSsvHeader(0, ssvHeader).Concat(BigEndianBitConverter.GetBytes(ssvSignalInteger.SignalId)).Concat(new byte[2] { (byte)dataType, (byte)ssvSignalInteger.ComparisonMode }).Concat(BigEndianBitConverter.GetBytes(ssvSignalInteger.StartBit)).Concat(new byte[2] { ssvSignalInteger.LengthBits, (byte)ssvSignalInteger.BitOrder });
 			switch (dataType)
 			{
 				case SsvDataType.SignedInteger:
 				case SsvDataType.UnsignedInteger:
-					rx = rx.Concat(BigEndianBitConverter.GetBytes(ssvSignalInteger.CompareValueA)).Concat(new byte[4]).Concat(BigEndianBitConverter.GetBytes(ssvSignalInteger.CompareValueB)).Concat(new byte[4]);
+					tx = tx.Concat(BigEndianBitConverter.GetBytes(ssvSignalInteger.CompareValueA)).Concat(new byte[4]).Concat(BigEndianBitConverter.GetBytes(ssvSignalInteger.CompareValueB)).Concat(new byte[4]);
 					break;
 				default:
 					throw new ArgumentException("Invalid SSV data type.");
 			}
-			rx = rx.Concat(new byte[12]);
-			byte[] tx;
-			comm.SendReceive(rx.ToList(), out tx, controller);
-			CheckAnswer(tx, 0);
+			tx = tx.Concat(new byte[12]);
+			byte[] rx;
+			comm.SendReceive(tx.ToList(), out rx, controller);
+			CheckAnswer(rx, 0);
 		}
 
 		public static void SsvManipulateFrame(ICommunication comm, byte controller, SsvHeader ssvHeader, SsvFrameManipulation frameManipulation, out int numberAffectedSignals)
 		{
-			IEnumerable<byte> rx = SerializeSsvHeader(1, ssvHeader).Concat(new byte[1] { (byte)frameManipulation });
-			byte[] tx;
-			comm.SendReceive(rx.ToList(), out tx, controller);
-			CheckAnswer(tx, 2);
-			int txIndex = 1;
-			numberAffectedSignals = tx[txIndex++];
+			IEnumerable<byte> tx = SerializeSsvHeader(1, ssvHeader).Concat(new byte[1] { (byte)frameManipulation });
+			byte[] rx;
+			comm.SendReceive(tx.ToList(), out rx, controller);
+			CheckAnswer(rx, 2);
+			int rxIndex = 1;
+			numberAffectedSignals = rx[rxIndex++];
 		}
 
 		public static void SsvReadResults(ICommunication comm, byte controller, SsvHeader ssvHeaderTx, out SsvHeader ssvHeaderRx, out List<SsvResult> results)
@@ -839,54 +839,54 @@ namespace RENDANOR.MesSyII.Lib
 			ssvHeaderRx = null;
 			int resultsAvailable = int.MaxValue;
 			results = new List<SsvResult>();
-			List<byte> rx = SerializeSsvHeader(2, ssvHeaderTx).Concat(new byte[1]).ToList();
+			List<byte> tx = SerializeSsvHeader(2, ssvHeaderTx).Concat(new byte[1]).ToList();
 			for (int resultIndex = 0; resultIndex < resultsAvailable; resultIndex++)
 			{
-				byte[] tx;
-				comm.SendReceive(rx, out tx, controller);
-				CheckAnswer(tx, 65);
+				byte[] rx;
+				comm.SendReceive(tx, out rx, controller);
+				CheckAnswer(rx, 65);
 				if (resultIndex == 0)
 				{
-					rx[rx.Count - 1] = 1;
+					tx[tx.Count - 1] = 1;
 				}
-				int txIndex = 1;
-				byte headerController = tx[txIndex++];
-				uint headerId = BigEndianBitConverter.ToUInt32(tx, txIndex);
-				txIndex += 4;
-				txIndex++;
-				int resultsAvailableInner = tx[txIndex++];
-				uint readIndex = BigEndianBitConverter.ToUInt32(tx, txIndex);
-				txIndex += 4;
-				SsvDataType dataType = (SsvDataType)tx[txIndex++];
-				uint signalId = BigEndianBitConverter.ToUInt32(tx, txIndex);
-				txIndex += 4;
-				uint timestamp = BigEndianBitConverter.ToUInt32(tx, txIndex);
-				txIndex += 4;
-				uint errorCount = BigEndianBitConverter.ToUInt32(tx, txIndex);
-				txIndex += 4;
-				uint comparisonBranchAndFlag = BigEndianBitConverter.ToUInt32(tx, txIndex);
-				txIndex += 4;
-				uint comparisonResult = BigEndianBitConverter.ToUInt32(tx, txIndex);
-				txIndex += 4;
+				int rxIndex = 1;
+				byte headerController = rx[rxIndex++];
+				uint headerId = BigEndianBitConverter.ToUInt32(rx, rxIndex);
+				rxIndex += 4;
+				rxIndex++;
+				int resultsAvailableInner = rx[rxIndex++];
+				uint readIndex = BigEndianBitConverter.ToUInt32(rx, rxIndex);
+				rxIndex += 4;
+				SsvDataType dataType = (SsvDataType)rx[rxIndex++];
+				uint signalId = BigEndianBitConverter.ToUInt32(rx, rxIndex);
+				rxIndex += 4;
+				uint timestamp = BigEndianBitConverter.ToUInt32(rx, rxIndex);
+				rxIndex += 4;
+				uint errorCount = BigEndianBitConverter.ToUInt32(rx, rxIndex);
+				rxIndex += 4;
+				uint comparisonBranchAndFlag = BigEndianBitConverter.ToUInt32(rx, rxIndex);
+				rxIndex += 4;
+				uint comparisonResult = BigEndianBitConverter.ToUInt32(rx, rxIndex);
+				rxIndex += 4;
 				SsvValue actualValue = null;
 				SsvValue comparisonValueA = null;
 				SsvValue comparisonValueB = null;
 				// Actual value:
 				if (errorCount != 0xFFFFFFFF)
 				{
-					actualValue = DeserializeValue(dataType, tx, txIndex);
+					actualValue = DeserializeValue(dataType, rx, rxIndex);
 				}
-				txIndex += 8;
+				rxIndex += 8;
 				// Comparison value A:
 				if (comparisonBranchAndFlag != 0xFFFFFFFF)
 				{
-					comparisonValueA = DeserializeValue(dataType, tx, txIndex);
+					comparisonValueA = DeserializeValue(dataType, rx, rxIndex);
 				}
-				txIndex += 8;
+				rxIndex += 8;
 				// Comparison value B:
 				if (comparisonResult != 0xFFFFFFFF)
 				{
-					comparisonValueB = DeserializeValue(dataType, tx, txIndex);
+					comparisonValueB = DeserializeValue(dataType, rx, rxIndex);
 				}
 				if (resultIndex == 0)
 				{
@@ -1532,14 +1532,10 @@ namespace RENDANOR.MesSyII.Lib
 				{
 					Error.Throw(Source, "'LastLoopCounter' overflow.");
 				}
-				uint counterValue = (uint)counter;
-				uint counterMaxValue = counterMax;
-				uint timerValue = indexLast;
-				uint timerValueMaxValue = timerValueMax;
-				double loadFloat = 100.0 * counterValue / counterMaxValue;
+				double loadFloat = 100.0 * counter / counterMax;
 				percent = (int)Math.Round(100 - loadFloat);
 
-				mainLoopDuration = (decimal)timerValue * (1.0m / timerValueMaxValue);
+				mainLoopDuration = (decimal)indexLast * (1.0m / timerValueMax);
 			}
 			else
 			{
