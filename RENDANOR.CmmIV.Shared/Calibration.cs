@@ -61,11 +61,11 @@ namespace RENDANOR.CmmIV.Shared
             return false;
         }
 
-        public static bool Deserialize(byte[] data, out string hardwareRevision, out double[] gains, out double[] offsets)
+        public static bool Deserialize(byte[] data, out string calibrationDate, out double[] gains, out double[] offsets)
         {
             string s = Encoding.ASCII.GetString(data, 0, CalibrationDateLength);
             bool validDate = CheckCalibrationDate(s);
-            hardwareRevision = validDate ? s : InvalidCalibrationDate;
+            calibrationDate = validDate ? s : InvalidCalibrationDate;
 
             gains = new double[NumberRanges];
             offsets = new double[NumberRanges];
@@ -273,14 +273,14 @@ namespace RENDANOR.CmmIV.Shared
             list.AddRange(BigEndianBitConverter.GetBytes(calibrationData.OffsetScaling));
 
             // gains (unsigned integers)
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < NumberRanges; i++)
             {
                 uint scaled = (uint)Math.Round(calibrationData.Gain[i] * calibrationData.GainScaling);
                 list.AddRange(BigEndianBitConverter.GetBytes(scaled));
             }
 
             // offsets (signed integers)
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < NumberRanges; i++)
             {
                 int scaled = (int)Math.Round(calibrationData.Offset[i] * calibrationData.OffsetScaling);
                 list.AddRange(BigEndianBitConverter.GetBytes(scaled));

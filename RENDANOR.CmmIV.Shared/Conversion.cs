@@ -10,7 +10,7 @@ namespace RENDANOR.CmmIV.Shared
         public static void ProcessRecords(int hardwareRevision, byte[] data, double[] gains, double[] offsets,
             out double[] currents, out double[] voltageDrops, out byte[] ranges, out byte[] flags)
         {
-            int samples = data.Length / 5;
+            int samples = data.Length / Cmm4Binary.BytesPerSample;
             currents = new double[samples];
             voltageDrops = new double[samples];
             ranges = new byte[samples];
@@ -18,7 +18,7 @@ namespace RENDANOR.CmmIV.Shared
 
             for (int i = 0; i < samples; i++)
             {
-                var record = ProcessRecord(hardwareRevision, data, 5 * i, gains, offsets);
+                var record = ProcessRecord(hardwareRevision, data, Cmm4Binary.BytesPerSample * i, gains, offsets);
                 currents[i] = record.Current;
                 voltageDrops[i] = record.VoltageDrop;
                 ranges[i] = record.Range;
@@ -28,9 +28,9 @@ namespace RENDANOR.CmmIV.Shared
 
         public static double CalculateCurrent(StreamingInformation streamingInformation, int rawCurrentInt32)
         {
-            int i = (rawCurrentInt32 >> 16) & 0x0F;
-            int u = rawCurrentInt32 & 0x0000_FFFF;
-            return CalculateCurrent(streamingInformation.HardwareRevision, i, u, streamingInformation.Gains, streamingInformation.Offsets);
+            int range = (rawCurrentInt32 >> 16) & 0x0F;
+            int adc = rawCurrentInt32 & 0x0000_FFFF;
+            return CalculateCurrent(streamingInformation.HardwareRevision, range, adc, streamingInformation.Gains, streamingInformation.Offsets);
         }
 
         private static readonly double[,] GainCurrent = new double[,]

@@ -73,7 +73,7 @@ namespace RENDANOR.CmmIV.Shared.Export
                         remaining = chunkCounter;
                     }
 
-                    var data = binaryReader.ReadBytes(5 * (Int32)remaining);
+                    var data = binaryReader.ReadBytes(Cmm4Binary.BytesPerSample * (Int32)remaining);
 
                     Double[] currents;
                     Byte[] ranges, flags;
@@ -212,9 +212,9 @@ namespace RENDANOR.CmmIV.Shared.Export
             }
 
             sampleRate = sampleRate.Replace("_", ".");
-            var dic = Decimal.Parse(sampleRate, CultureInfo.InvariantCulture);
+            var value = Decimal.Parse(sampleRate, CultureInfo.InvariantCulture);
 
-            return (Int32)(factor * dic);
+            return (Int32)(factor * value);
         }
     }
 }

@@ -45,15 +45,15 @@ namespace RENDANOR.CmmIV.Shared.Export
                                                                title: "Streaming data", author: "Example Instruments Ltd", theFile: out file));
 
             // Channel groups
-            IntPtr channelGroup2;
-            TdmsWrapper.CheckResult(TdmsWrapper.DDC_AddChannelGroup(theFile: file, name: "CMM IV data", description: "DUT current/voltage drop", theGroup: out channelGroup2));
+            IntPtr channelGroup;
+            TdmsWrapper.CheckResult(TdmsWrapper.DDC_AddChannelGroup(theFile: file, name: "CMM IV data", description: "DUT current/voltage drop", theGroup: out channelGroup));
 
-            TdmsWrapper.CheckResult(TdmsWrapper.DDC_AddChannel(group: channelGroup2, type: TdmsWrapper.TdmsType.kTdmsDataTypeDouble, name: "Current", description: "Ch0", units: "A", theChannel: out channel0));
+            TdmsWrapper.CheckResult(TdmsWrapper.DDC_AddChannel(group: channelGroup, type: TdmsWrapper.TdmsType.kTdmsDataTypeDouble, name: "Current", description: "Ch0", units: "A", theChannel: out channel0));
             if (writeAllChannels)
             {
-                TdmsWrapper.CheckResult(TdmsWrapper.DDC_AddChannel(group: channelGroup2, type: TdmsWrapper.TdmsType.kTdmsDataTypeDouble, name: "Voltage drop", description: "Ch1", units: "V", theChannel: out channel1));
-                TdmsWrapper.CheckResult(TdmsWrapper.DDC_AddChannel(group: channelGroup2, type: TdmsWrapper.TdmsType.kTdmsDataTypeU8, name: "Range", description: "Ch2", units: "1", theChannel: out channel2));
-                TdmsWrapper.CheckResult(TdmsWrapper.DDC_AddChannel(group: channelGroup2, type: TdmsWrapper.TdmsType.kTdmsDataTypeU8, name: "Flags", description: "Ch3", units: "1", theChannel: out channel3));
+                TdmsWrapper.CheckResult(TdmsWrapper.DDC_AddChannel(group: channelGroup, type: TdmsWrapper.TdmsType.kTdmsDataTypeDouble, name: "Voltage drop", description: "Ch1", units: "V", theChannel: out channel1));
+                TdmsWrapper.CheckResult(TdmsWrapper.DDC_AddChannel(group: channelGroup, type: TdmsWrapper.TdmsType.kTdmsDataTypeU8, name: "Range", description: "Ch2", units: "1", theChannel: out channel2));
+                TdmsWrapper.CheckResult(TdmsWrapper.DDC_AddChannel(group: channelGroup, type: TdmsWrapper.TdmsType.kTdmsDataTypeU8, name: "Flags", description: "Ch3", units: "1", theChannel: out channel3));
             }
 
             // timestamps

@@ -31,7 +31,7 @@ namespace RENDANOR.CmmIV.Shared.Streaming
             Start(StreamingMode.BinaryFile, binaryFile, remoteIp, portStreaming, portCommand, triggerSettings, debug);
         }
 
-        public Boolean IsRunning()
+        public new Boolean IsRunning()
         {
             return base.IsRunning();
         }
@@ -169,8 +169,8 @@ namespace RENDANOR.CmmIV.Shared.Streaming
             cmmCommandsExtended.Close();
 
             Double[] gains, offsets;
-            String hardwareRevision;
-            Calibration.Deserialize(data: calibrationData, hardwareRevision: out hardwareRevision, gains: out gains, offsets: out offsets);
+            String calibrationDate;
+            Calibration.Deserialize(data: calibrationData, calibrationDate: out calibrationDate, gains: out gains, offsets: out offsets);
             var softwareRevision = $"AssemblyVersion={System.Reflection.Assembly.GetExecutingAssembly().GetName().Version}, FirmwareVersion={systemInformation.FirmwareMajor}.{systemInformation.FirmwareMinor}";
 
             return new StreamingInformation(softwareRevision: softwareRevision, hardwareRevision: systemInformation.HardwareRevision, debug: debug, sampleRate: sampleRate, onOffMode: onOffMode,
@@ -344,7 +344,7 @@ namespace RENDANOR.CmmIV.Shared.Streaming
 
         protected override void RxDataHandler(Byte[] data)
         {
-            var numberOfElements = data.Length / 5;
+            var numberOfElements = data.Length / Cmm4Binary.BytesPerSample;
 
             try
             {
@@ -370,7 +370,7 @@ namespace RENDANOR.CmmIV.Shared.Streaming
                 {
                     for (var counter = 0; counter < numberOfElements; counter++)
                     {
-                        var index = 5 * counter;
+                        var index = Cmm4Binary.BytesPerSample * counter;
                         var currentInt32 = ((data[index] & 0x0F) << 16) | data[index + 1] << 8 | data[index + 2];
 
                         if (!MemoryBuffer.TryAdd(currentInt32))

@@ -122,7 +122,7 @@ namespace RENDANOR.CmmIV.Shared.Streaming
                 }
                 else
                 {
-                    if ((receiveBytes.Length - 4) % 5 != 0)
+                    if ((receiveBytes.Length - 4) % Cmm4Binary.BytesPerSample != 0)
                     {
                         Shutdown(new MicrocontrollerException("Incomplete record detected."));
                         return;
