@@ -70,21 +70,21 @@ namespace PririNor
                     WaitForEepromClear(controller, start);
                 }
 
-                int maxWordSize = 480; // (4 Byte (32 Bit) * 120 Values) = 480
+                int maxPacketSize = 480; // (4 Byte (32 Bit) * 120 Values) = 480
                 int done = 0;
                 int todo = flashImage.Length;
                 uint commandAddress = 0x08120000;
 
                 PublishMessage("EEPROM erase time: {0:n0} ms", (int) DateTime.Now.Subtract(start).TotalMilliseconds);
-                PublishMessage($"Write and verify (packet size: {maxWordSize} bytes)...", todo);
+                PublishMessage($"Write and verify (packet size: {maxPacketSize} bytes)...");
 
                 while (done < todo)
                 {
                     int packetSize = (todo - done);
 
-                    if (packetSize > maxWordSize)
+                    if (packetSize > maxPacketSize)
                     {
-                        packetSize = maxWordSize;
+                        packetSize = maxPacketSize;
                     }
 
                     BootloaderWriteAndVerifySegment(controller, commandAddress, flashImage.Skip(done).Take(packetSize).ToArray());

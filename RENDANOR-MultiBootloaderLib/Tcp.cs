@@ -4,7 +4,6 @@ using RENDANOR.masp1.Shared;
 using RENDANOR.masp1.Shared.Base;
 using System;
 using System.Diagnostics;
-using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;

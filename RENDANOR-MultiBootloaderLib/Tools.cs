@@ -54,12 +54,12 @@ namespace PririNor
                 strings.Add(Encoding.ASCII.GetString(chars.ToArray()));
             }
 
-            string expectedModuleIdOverwritten = new string(expectedModuleId.Reverse().ToArray());
+            string expectedModuleIdReversed = new string(expectedModuleId.Reverse().ToArray());
 
             foreach (string foundString in strings)
             {
                 if (foundString.Contains(expectedModuleId) ||
-                  foundString.Contains(expectedModuleIdOverwritten))
+                  foundString.Contains(expectedModuleIdReversed))
                 {
                     return true;
                 }
