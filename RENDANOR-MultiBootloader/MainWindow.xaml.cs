@@ -185,7 +185,7 @@ namespace QualaRix
 
             foreach (var arg in args)
             {
-                var colons = arg.ToCharArray().Count(c => c == '.');            
+                var dots = arg.ToCharArray().Count(c => c == '.');            
                 if (arg.Contains('@')) // Theme alternative
                 {
                     var themeLabels = arg.Split('@');
@@ -199,7 +199,7 @@ namespace QualaRix
                         }
                     }
                 }
-                else if (colons == 1) // Theme
+                else if (dots == 1) // Theme
                 {
                     var themeLabels = arg.Split('.');
                     if (themeLabels.Length == 2)
@@ -212,7 +212,7 @@ namespace QualaRix
                         }
                     }
                 }
-                else if (colons == 3) // IP address
+                else if (dots == 3) // IP address
                 {
                     TextboxIp.Text = arg;
                 }
