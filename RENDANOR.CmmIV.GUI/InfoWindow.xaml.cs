@@ -10,7 +10,7 @@ using System.Windows.Media.Imaging;
 namespace RENDANOR.CmmIV.GUI
 {
     /// <summary>
-    /// Interaktionslogik für AboutWindow.xaml
+    /// Interaktionslogik für InfoWindow.xaml
     /// </summary>
     public partial class InfoWindow : MetroWindow
     {
