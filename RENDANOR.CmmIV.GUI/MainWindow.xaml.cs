@@ -77,13 +77,13 @@ namespace RENDANOR.CmmIV.GUI
 
             #region ***  streaming widgets                ****************
             ComboBoxDownSampleRate.ItemsSource = Enum.GetValues(typeof(DownSampleRate));
-            ComboxBoxTriggerMode.ItemsSource = Enum.GetValues(typeof(TriggerMode));
+            ComboBoxTriggerMode.ItemsSource = Enum.GetValues(typeof(TriggerMode));
 
             TextboxRemoteIp.Text = Properties.Settings.Default.IP;
             TextboxPortStreaming.Text = Properties.Settings.Default.Port;
             TextboxPortCommand.Text = Properties.Settings.Default.PortCommand;
             int triggerMode = Properties.Settings.Default.TriggerMode;
-            ComboxBoxTriggerMode.SelectedIndex = triggerMode < ComboxBoxTriggerMode.Items.Count ? triggerMode : 0;
+            ComboBoxTriggerMode.SelectedIndex = triggerMode < ComboBoxTriggerMode.Items.Count ? triggerMode : 0;
             TextboxSoftwareTriggerLevel.Text = Properties.Settings.Default.TriggerLevel;
 
             //Export dialog
@@ -135,7 +135,7 @@ namespace RENDANOR.CmmIV.GUI
             Properties.Settings.Default.IP = TextboxRemoteIp.Text;
             Properties.Settings.Default.PortCommand = TextboxPortCommand.Text;
             Properties.Settings.Default.Port = TextboxPortStreaming.Text;
-            Properties.Settings.Default.TriggerMode = ComboxBoxTriggerMode.SelectedIndex;
+            Properties.Settings.Default.TriggerMode = ComboBoxTriggerMode.SelectedIndex;
             Properties.Settings.Default.TriggerLevel = TextboxSoftwareTriggerLevel.Text;
 
             //Settings for export dialog
@@ -209,7 +209,7 @@ namespace RENDANOR.CmmIV.GUI
             GroupBoxTestpanel.IsEnabled = !isStart;
             ButtonStart.IsEnabled = !isStart;
             ButtonStop.IsEnabled = isStart;
-            ComboxBoxTriggerMode.IsEnabled = !isStart;
+            ComboBoxTriggerMode.IsEnabled = !isStart;
             TextboxSoftwareTriggerLevel.IsEnabled = !isStart;
         }
 
@@ -289,7 +289,7 @@ namespace RENDANOR.CmmIV.GUI
             string remoteIp = TextboxRemoteIp.Text;
             bool connectionCheck = false;
             SystemInformation sysInfo = new SystemInformation();
-            if (GetPort(TextboxPortCommand.Text, true, out int doesNotMatter) && TestConnection(remoteIp, doesNotMatter, true, out sysInfo, out _, out _))
+            if (GetPort(TextboxPortCommand.Text, true, out int portCommand) && TestConnection(remoteIp, portCommand, true, out sysInfo, out _, out _))
             {
                 connectionCheck = true;
             }
@@ -311,7 +311,7 @@ namespace RENDANOR.CmmIV.GUI
                 bool storedFirmwareInvalid = false;
                 Version used = ApplicationVersion;
                 Version latestApplication = new Version(values[0].ResponseValue);
-                bool applicationUPdateAvailable = latestApplication.CompareTo(used) > 0;
+                bool applicationUpdateAvailable = latestApplication.CompareTo(used) > 0;
                 Version latestFirmware = new Version(values[1].ResponseValue);
                 Version buildFirmware = null;
                 if (connectionCheck)
@@ -328,7 +328,7 @@ namespace RENDANOR.CmmIV.GUI
                 else { text += "Failed to read microcontroller firmware version."; }
 
                 //Actual update available
-                bool updateAvailable = (applicationUPdateAvailable || storedFirmwareInvalid) && values[2].ResponseValid;
+                bool updateAvailable = (applicationUpdateAvailable || storedFirmwareInvalid) && values[2].ResponseValid;
                 if (updateAvailable)
                 {
                     text += Environment.NewLine + Environment.NewLine;
@@ -568,8 +568,8 @@ namespace RENDANOR.CmmIV.GUI
             {
                 using (BinaryReader stream = new BinaryReader(File.Open(ofd.FileName, FileMode.Open)))
                 {
-                    Cmm4Binary.ReadHeader(stream, out long timeStamp, out long remainder, out long triggerTimestamp, out StreamingInformation si);
-                    string text = string.Format("Number samples: {0:n0}{1}", timeStamp, Environment.NewLine);
+                    Cmm4Binary.ReadHeader(stream, out long numberSamples, out long remainder, out long triggerTimestamp, out StreamingInformation si);
+                    string text = string.Format("Number samples: {0:n0}{1}", numberSamples, Environment.NewLine);
                     if (remainder != 0) { text += string.Format("Remainder: {0:n0}{1}", remainder, Environment.NewLine); }
                     text += string.Format("Sample index trigger event: {0:n0}{1}", triggerTimestamp, Environment.NewLine);
                     text += string.Format("Pre-/post buffer size: {0:n0}{1}", si.PrePostBufferSize, Environment.NewLine);
@@ -791,7 +791,7 @@ namespace RENDANOR.CmmIV.GUI
             string inputTriggerLevel = TextboxSoftwareTriggerLevel.Text;
             if (!Parser.CheckInputForTryParse(inputTriggerLevel)) { return; }
             if (!double.TryParse(inputTriggerLevel, out double levelSoftwareTrigger_A)) { Message.ShowWarning("Streaming", "Failed to parse trigger level."); return; }
-            trigger.Mode = (TriggerMode)ComboxBoxTriggerMode.SelectedItem;
+            trigger.Mode = (TriggerMode)ComboBoxTriggerMode.SelectedItem;
             trigger.LevelSoftwareTrigger_A = levelSoftwareTrigger_A;
 
             SaveFileDialog sfd = new SaveFileDialog
@@ -819,9 +819,9 @@ namespace RENDANOR.CmmIV.GUI
             LockControls(false);
         }
 
-        private void ComboxBoxTriggerMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void ComboBoxTriggerMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            TextboxSoftwareTriggerLevel.IsEnabled = ((TriggerMode)ComboxBoxTriggerMode.SelectedItem).ToString().Contains("Software");
+            TextboxSoftwareTriggerLevel.IsEnabled = ((TriggerMode)ComboBoxTriggerMode.SelectedItem).ToString().Contains("Software");
         }
 
         private void ButtonIdentify_Click(object sender, RoutedEventArgs e)
