@@ -239,11 +239,11 @@ namespace RENDANOR.MesSyII.Lib
 
             // String data length
             CheckLength(receivedData, i, 4);
-            int data1TxLength = BigEndianBitConverter.ToInt32(receivedData, i);
+            int dataTxLength = BigEndianBitConverter.ToInt32(receivedData, i);
 
             // String data
             i += 4;
-            rxData = receivedData.Skip(i).Take(data1TxLength).ToArray();
+            rxData = receivedData.Skip(i).Take(dataTxLength).ToArray();
         }
 
         #endregion //####################################################

@@ -102,10 +102,10 @@ namespace RENDANOR.MesSyII.Lib
         {
             byte options = 0;
             var txLength = message.DataTx.Length;
-            var maximum_tx_length = 16;
+            var maximumTxLength = 16;
 
-            if (txLength > maximum_tx_length)
-                Error.Throw(Source, "TX length is limited to {0}.", maximum_tx_length);
+            if (txLength > maximumTxLength)
+                Error.Throw(Source, "TX length is limited to {0}.", maximumTxLength);
 
             if (message.AddSync)
                 options |= 1 << 7;
