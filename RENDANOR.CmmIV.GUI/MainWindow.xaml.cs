@@ -308,27 +308,27 @@ namespace RENDANOR.CmmIV.GUI
                     }
                 }
 
-                bool storedFirmwareInvalid = false;
+                bool firmwareUpdateAvailable = false;
                 Version used = ApplicationVersion;
                 Version latestApplication = new Version(values[0].ResponseValue);
                 bool applicationUpdateAvailable = latestApplication.CompareTo(used) > 0;
                 Version latestFirmware = new Version(values[1].ResponseValue);
-                Version buildFirmware = null;
+                Version usedFirmware = null;
                 if (connectionCheck)
                 {
-                    buildFirmware = new Version(sysInfo.FirmwareMajor, sysInfo.FirmwareMinor, 0, 0);
-                    storedFirmwareInvalid = latestFirmware.CompareTo(buildFirmware) > 0;
+                    usedFirmware = new Version(sysInfo.FirmwareMajor, sysInfo.FirmwareMinor, 0, 0);
+                    firmwareUpdateAvailable = latestFirmware.CompareTo(usedFirmware) > 0;
                 }
 
                 string text = string.Empty;
                 text += string.Format("Latest application version: {0}{1}", latestApplication, Environment.NewLine);
                 text += string.Format("Used application version: {0}{1}{2}", used, Environment.NewLine, Environment.NewLine);
                 text += string.Format("Latest firmware version: {0}{1}", latestFirmware, Environment.NewLine);
-                if (connectionCheck) { text += string.Format("Used firmware version: {0}", buildFirmware); }
+                if (connectionCheck) { text += string.Format("Used firmware version: {0}", usedFirmware); }
                 else { text += "Failed to read microcontroller firmware version."; }
 
                 //Actual update available
-                bool updateAvailable = (applicationUpdateAvailable || storedFirmwareInvalid) && values[2].ResponseValid;
+                bool updateAvailable = (applicationUpdateAvailable || firmwareUpdateAvailable) && values[2].ResponseValid;
                 if (updateAvailable)
                 {
                     text += Environment.NewLine + Environment.NewLine;
