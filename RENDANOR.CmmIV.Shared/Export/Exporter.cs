@@ -45,10 +45,10 @@ namespace RENDANOR.CmmIV.Shared.Export
                 var averagingCalculationRequested = DetermineNumberOfSamplesForAveraging(sampleRate: streamingInformation.SampleRate, downSampleRate: exportOptions.DownSampleRate,
                     numberSamplesAveraging: out numberSamplesAveraging, selectedSampleRate: out selectedSampleRate);
 
-                var chunkCounter = numberSamplesAveraging;
-                while (chunkCounter < 100000)
+                var chunkSize = numberSamplesAveraging;
+                while (chunkSize < 100000)
                 {
-                    chunkCounter *= 10;
+                    chunkSize *= 10;
                 }
 
                 export.Open(exportOptions.InputBinary, exportOptions.WriteAllChannels, sampleRate_Hz: selectedSampleRate);
@@ -56,7 +56,7 @@ namespace RENDANOR.CmmIV.Shared.Export
                 Int64 controlOffCounter = 0, bufferFullCounter = 0, dropTooHighCounter = 0, negativeCurrentCounter = 0;
                 Int64 counterSamples = 0;
                 Int32 progress = -1;
-                var tmpCurrents = new List<Double>(chunkCounter);
+                var averagedCurrents = new List<Double>(chunkSize);
                 var sum = 0.0;var sumCounter = 0;
                 while (counterSamples < numberSamples)
                 {
@@ -68,9 +68,9 @@ namespace RENDANOR.CmmIV.Shared.Export
                     }
 
                     var remaining = numberSamples - counterSamples;
-                    if (remaining > chunkCounter)
+                    if (remaining > chunkSize)
                     {
-                        remaining = chunkCounter;
+                        remaining = chunkSize;
                     }
 
                     var data = binaryReader.ReadBytes(Cmm4Binary.BytesPerSample * (Int32)remaining);
@@ -111,14 +111,14 @@ namespace RENDANOR.CmmIV.Shared.Export
                             sum += current;
                             if (++sumCounter >= numberSamplesAveraging)
                             {
-                                tmpCurrents.Add(sum / sumCounter);
+                                averagedCurrents.Add(sum / sumCounter);
                                 sumCounter = 0;
                                 sum = 0;
                             }
                         }
 
-                        export.Write(currents: tmpCurrents.ToArray());
-                        tmpCurrents.Clear();
+                        export.Write(currents: averagedCurrents.ToArray());
+                        averagedCurrents.Clear();
                     }
                     else if (exportOptions.WriteAllChannels)
                     {

@@ -257,9 +257,9 @@ namespace RENDANOR.CmmIV.Shared.Streaming
 
             if (numberSamplesAveraging > 1)
             {
-                var tmpNumberFullAverages = MemoryBuffer.Count / numberSamplesAveraging;
+                var numberFullAverages = MemoryBuffer.Count / numberSamplesAveraging;
 
-                for (var fullCounter = 0; fullCounter < tmpNumberFullAverages; fullCounter++)
+                for (var fullCounter = 0; fullCounter < numberFullAverages; fullCounter++)
                 {
                     var sum = 0.0;
                     for (var averageCounter = 0; averageCounter < numberSamplesAveraging; averageCounter++)
